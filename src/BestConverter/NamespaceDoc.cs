@@ -1,0 +1,9 @@
+namespace ObbeNia.BestConverter
+{
+   /// <summary>
+   /// Holds documentation for the namespace and has no behaviour.
+   /// </summary>
+   class NamespaceDoc
+   {
+   }
+}

@@ -1,0 +1,9 @@
+namespace ObbeNia
+{
+    /// <summary>
+    ///     Represents a master on the network.
+    /// </summary>
+    public abstract class Master
+    {
+    }
+}
