@@ -59,7 +59,7 @@ namespace ObbeNia
         /// </summary>
         protected volatile uint _responseTimeoutCount;
 
-        private readonly ILogger _log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.Device");
+        private readonly ILogger _log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.Device");
 
         private IDeviceApplicationFeatures _applicationFeatures;
 

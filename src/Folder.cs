@@ -11,7 +11,6 @@ namespace ObbeNia
         /// <summary>
         /// Gets the directory name of the directory containing the data files needed by the program.
         /// e.g. C:\Users\{your_username}\Documents\Ixnemex\Communication\Data
-        /// On non-windows there might/will probably be a problem with that path. Check it.
         /// </summary>
         public static string Data
         {
@@ -96,17 +95,17 @@ namespace ObbeNia
             get
             {
                 // This path is actively supported to Windows, Linux, OS X, iPad or Android.
-                string path = FileUtility.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), @"Ixnemex\Communication");
+                string path = FileUtility.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.Combine("Ixnemex", "Communication"));
 
                 // Check if the directory exists and is write-accessible.
                 // If it is not, we'll check the Common Application Data directory (WINDIR usually for Windows)
                 // If that is also unwriteable, we'll use the TEMP directory
                 if (!IsDirectoryWritable(path))
                 {
-                    path = FileUtility.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Ixnemex\Communication");
+                    path = FileUtility.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.Combine("Ixnemex", "Communication"));
                     if (!IsDirectoryWritable(path))
                     {
-                        path = FileUtility.Combine(Path.GetTempPath(), @"Ixnemex\Communication");
+                        path = FileUtility.Combine(Path.GetTempPath(), Path.Combine("Ixnemex", "Communication"));
                     }
                 }
 

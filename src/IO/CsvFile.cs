@@ -35,8 +35,8 @@ namespace ObbeNia.IO
             // own open handle.
             Close();
 
-            if (_fileName.Exist())
-                _fileName.Delete();
+            if (FileUtility.Exist(_fileName))
+                FileUtility.Delete(_fileName);
 
             try
             {
@@ -64,7 +64,7 @@ namespace ObbeNia.IO
                 msg.Append(" could not be created.");
                 msg.AppendLine();
                 msg.AppendLine(ex.Message);
-                Ixnemex.Device.Error.Instance.Report(msg.ToString(), Environment.StackTrace);
+                Error.Instance.Report(msg.ToString(), Environment.StackTrace);
                 // Failure is reported to the error sink and also rethrown, so the caller knows no
                 // log is open.
                 throw new CommunicationException(msg.ToString());
@@ -84,7 +84,7 @@ namespace ObbeNia.IO
                 }
                 catch (Exception ex)
                 {
-                    Ixnemex.Device.Error.Instance.Report(ex);
+                    Error.Instance.Report(ex);
                 }
             }
         }

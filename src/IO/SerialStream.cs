@@ -42,7 +42,7 @@ namespace ObbeNia.IO
             }
             catch (Exception ex)
             {
-                Device.Error.Instance.Report(ex);
+                Error.Instance.Report(ex);
             }
         }
 
