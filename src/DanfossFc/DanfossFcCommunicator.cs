@@ -19,9 +19,9 @@ namespace ObbeNia.DanfossFc
 
 		public DanfossFcCommunicator(int baudRate) : this(
 			new TransportConfigCom(
-				baudRate: baudRate,
+				baudRateAsInt: baudRate,
 				parity: DefaultParity,
-				databits: DefaultDataBits,
+				dataBits: DefaultDataBits,
 				stopBits: DefaultStopBits))
 		{ }
 		#endregion

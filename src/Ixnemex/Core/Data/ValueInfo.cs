@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Ixnemex.Common.Communication;
 
 namespace Ixnemex.Core.Data
 {
@@ -8,7 +9,7 @@ namespace Ixnemex.Core.Data
     /// </summary>
     public abstract class ValueInfo
     {
-        protected ValueInfo(string id, Type contentType, int size = 0)
+        protected ValueInfo(string id, Type contentType, int size = 0, ValuePriority priority = ValuePriority.Normal)
         {
             Id = id;
             ContentType = contentType;
