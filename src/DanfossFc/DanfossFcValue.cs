@@ -53,6 +53,10 @@ namespace ObbeNia.DanfossFc
                     break;
                 case DanfossFcValueInfo.DataType.TextString:
                     bytes = StringToBytes(Content.ToString());
+                    // Padded and reversed here, so the reversal of the value for writes sends the
+                    // text in its own order.
+                    Array.Resize(ref bytes, Math.Max(bytes.Length, 4));
+                    Array.Reverse(bytes);
                     break;
             }
 
