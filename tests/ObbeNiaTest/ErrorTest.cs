@@ -5,6 +5,11 @@ using Xunit;
 
 namespace ObbeNiaTest
 {
+    /// <summary>
+    /// Runs alone: other tests' reports rewrite the same log file.
+    /// </summary>
+    [CollectionDefinition(nameof(ErrorTest), DisableParallelization = true)]
+    [Collection(nameof(ErrorTest))]
     public class ErrorTest
     {
         [Fact]
