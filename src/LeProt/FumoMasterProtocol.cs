@@ -22,8 +22,8 @@ namespace ObbeNia.LeProt
                 FumogramSetPar,
                 0,
                 1,
-                index.Group,
-                index.Parameter,
+                (byte)index.Group,
+                (byte)index.Parameter,
                 this.TransportNumber,
                 type
             };
@@ -58,8 +58,8 @@ namespace ObbeNia.LeProt
             // data
             foreach (var item in indexes)
             {
-                bytes.Add(item.Group);
-                bytes.Add(item.Parameter);
+                bytes.Add((byte)item.Group);
+                bytes.Add((byte)item.Parameter);
             }
 
             return bytes.ToArray();

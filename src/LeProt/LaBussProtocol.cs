@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Ixnemex.Common.Device;
 using Ixnemex.Common.Logging;
-using Ixnemex.Core.Model;
 using Microsoft.Extensions.Logging;
 
 namespace ObbeNia.LeProt
@@ -333,7 +331,7 @@ namespace ObbeNia.LeProt
         }
         #endregion
 
-        public static byte[] EncodeFumogram(byte address, byte[] data, bool syncronize)
+        public static byte[] EncodeFumogram(byte address, byte[] data, bool syncronize = true)
         {
             // Seven bytes is the least a fumogram header needs; shorter data is rejected before
             // anything is encoded.

@@ -5,6 +5,7 @@ using Ixnemex.Core.Data;
 using Ixnemex.Device;
 using Ixnemex.Device.LeProt;
 using ObbeNia.LeProt;
+using ObbeNia.MiroTra;
 using Ixnemex.Common.Logging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Ixnemex.Common;
 using ObbeNia.IO;
 using ObbeNia.Utilities;
 using System;

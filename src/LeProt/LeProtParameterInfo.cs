@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Ixnemex.Common.Communication;
 using Ixnemex.Core.Data;
 
 namespace ObbeNia.LeProt

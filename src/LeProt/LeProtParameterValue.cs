@@ -326,7 +326,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.UChar:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToByte(value));
+                        return BcdBitConverter.GetBytes(Convert.ToByte(value));
                     }
                     else
                     {
@@ -349,7 +349,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.ObsoleteUShort:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt16(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt16(value));
                     }
                     else
                     {
@@ -370,7 +370,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.UInt:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt32(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt32(value));
                     }
                     else
                     {
@@ -393,7 +393,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.ULong64:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt64(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt64(value));
                     }
                     else
                     {

@@ -4,6 +4,27 @@ using System.Linq;
 
 namespace ObbeNia.LeProt
 { 
+    /// <summary>
+    /// Built-in toggle tables, the Format bytes from LeProtParameterInfo.DefaultTogglesIndex up to
+    /// ApplicationTogglesIndex. A parameter with such a format shows its value by the table's label.
+    /// </summary>
+    public enum ParameterToggle : byte
+    {
+        ToggleOn = 0x64,
+        ToggleRun = 0x65,
+        ToggleSpeed = 0x66,
+        ToggleReset = 0x67,
+        ToggleTrue = 0x68,
+        ToggleStart = 0x69,
+        ToggleYes = 0x6A,
+        ToggleAlarmState = 0x6B,
+        ToggleAlarmSeverity = 0x6C,
+        ToggleAlarmSeverityBit = 0x6D,
+        ToggleAlarmReset = 0x6E,
+        ToggleMonState = 0x6F,
+        ToggleEnvZone = 0x70
+    }
+
     #region internal implementation
 
     /// <summary>
