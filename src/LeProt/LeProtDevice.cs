@@ -251,7 +251,7 @@ namespace ObbeNia.LeProt
             ConnectTimeOutMs = DefaultConnectTimeOutMs;
             CompatibilityMode = LeProtCompatibilityMode.None;
 
-            if (Address < 0 && Address > 63)
+            if (Address < 0 || Address > 63)
                 throw new CommunicationException("Invalid slave address (0 - 63)");
 
             _leProtMaster = leProtMaster;

@@ -608,7 +608,8 @@ namespace ObbeNia.LeProt
 						maxParamNumber = upload.NumberOfParInTask;
 
 					param++;
-					if (param == maxParamNumber)
+					// A task with no parameters is passed over like a finished one.
+					if (param >= maxParamNumber)
 					{
 						param = 0;
 						task++;
@@ -626,7 +627,7 @@ namespace ObbeNia.LeProt
 					Error.Instance.Report(msg, Environment.StackTrace);
 					throw new CommunicationException(msg);
 				}
-			} while (task < maxTaskNumber && param < maxParamNumber);
+			} while (task < maxTaskNumber);
 
 			return uploads.ToArray();
 		}

@@ -928,7 +928,7 @@ namespace ObbeNia.LeProt
         /// Derives the divisor from the display format: the decimal FormN formats divide by a power
         /// of ten, and the time formats by their unit count. Every other format uses 1.
         /// </summary>
-        private static double? ScaleValueIfNeeded(double? unscaledValue, byte format, ParameterType dataType, uint? scaling)
+        internal static double? ScaleValueIfNeeded(double? unscaledValue, byte format, ParameterType dataType, uint? scaling)
         {
             if (unscaledValue == null)
             {

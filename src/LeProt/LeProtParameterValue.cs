@@ -330,10 +330,9 @@ namespace ObbeNia.LeProt
                     }
                     else
                     {
-                        // The round-trip cast is the range check: 300 gives (byte)44, which is not
-                        // equal, so it throws. The fraction is cut off, not rounded.
-                        if ((long)value == (byte)value) return new byte[1] { (byte)value };
-                        else throw new OverflowException("Conversion to byte: value " + value + " not in range");
+                        // Convert.ToByte rounds like the wider types below and throws
+                        // OverflowException outside the range, e.g. for 300.
+                        return new byte[1] { Convert.ToByte(value) };
                     }
                 case ParameterType.Char:
                     if (Parameter.BcdEncoded)
@@ -342,8 +341,7 @@ namespace ObbeNia.LeProt
                     }
                     else
                     {
-                        if ((long)value == (sbyte)value) return new byte[1] { (byte)value };
-                        else throw new OverflowException("Conversion to sbyte: value " + value + " not in range");
+                        return new byte[1] { (byte)Convert.ToSByte(value) };
                     }
                 case ParameterType.UShort:
                 case ParameterType.ObsoleteUShort:

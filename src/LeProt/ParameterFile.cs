@@ -212,10 +212,13 @@ namespace ObbeNia.LeProt
                     param.Add(new XElement("flags", ixnemexParameter.Flags));
                     param.Add(new XElement("accessread", ixnemexParameter.AccessLevelRead));
                     param.Add(new XElement("accesswrite", ixnemexParameter.AccessLevelWrite));
+                    // The limits are saved raw, as the device sent them, because Load scales them
+                    // again: multiplied by the divisor the constructor applied.
+                    var divisor = Math.Round(1 / LeProtParameterInfo.ScaleValueIfNeeded(1, ixnemexParameter.Format, ixnemexParameter.DataType, ixnemexParameter.Scaling).Value);
                     if (ixnemexParameter.MinValue.HasValue)
-                        param.Add(new XElement("minvalue", ixnemexParameter.MinValue));
+                        param.Add(new XElement("minvalue", ixnemexParameter.MinValue * divisor));
                     if (ixnemexParameter.MaxValue.HasValue)
-                        param.Add(new XElement("maxvalue", ixnemexParameter.MaxValue));
+                        param.Add(new XElement("maxvalue", ixnemexParameter.MaxValue * divisor));
                     if (ixnemexParameter.DefaultValue.HasValue)
                         param.Add(new XElement("defaultvalue", ixnemexParameter.DefaultValue));
                     if (ixnemexParameter.Scaling.HasValue)
