@@ -206,6 +206,20 @@ namespace ObbeNia.IO
 		/// Length is the byte count waiting to be read, not a total stream length.
 		/// </summary>
 		public override long Length => _tcpClient.Available;
+		/// <summary>
+		/// The timeouts are the TcpClient's receive and send timeouts, in milliseconds.
+		/// </summary>
+		public override bool CanTimeout => true;
+		public override int ReadTimeout
+		{
+			get => _tcpClient.ReceiveTimeout;
+			set => _tcpClient.ReceiveTimeout = value;
+		}
+		public override int WriteTimeout
+		{
+			get => _tcpClient.SendTimeout;
+			set => _tcpClient.SendTimeout = value;
+		}
 		public override long Position
 		{
 			get => _tcpClient.GetStream().Position;
