@@ -1,5 +1,6 @@
 // Stand-in for a La-Buss device at one bus address, reached over TCP on 127.0.0.1. It answers the
-// master's frames from its own parameter table, using the library's device-side encoders.
+// master's frames from its own parameter table, file store and data log, using the library's
+// device-side encoders.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +16,8 @@ namespace LaBussDeviceStub
 {
     /// <summary>
     /// A La-Buss device listening on a free TCP port of 127.0.0.1. It answers Call, SwId, Upload1,
-    /// Upload2, GetRaw and SetPar from its table and ignores the master's acks.
+    /// Upload2, GetRaw and SetPar from its table, FileXfer from its file store and Log from its data
+    /// log, and ignores the master's acks.
     /// </summary>
     public sealed class LaBussDevice : IDisposable
     {
@@ -43,6 +45,8 @@ namespace LaBussDeviceStub
                     new StubParameter("Label", ParameterType.String, (byte)ParameterFormat.FormNone, 1, 0, 0, Encoding.ASCII.GetBytes("Pump A".PadRight(16, '\0'))),
                     new StubParameter("Hours", ParameterType.UInt, (byte)ParameterFormat.FormNone, 1, 0, 100000, BitConverter.GetBytes(1234u)))
             };
+            FileStore = new StubFileStore(new Dictionary<string, byte[]> { ["AppFeat"] = new byte[] { 0x08, 0x01, 0x12, 0x02, 0x4F, 0x4B } });
+            DataLog = new StubDataLog(1700000000, 40);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
@@ -54,6 +58,13 @@ namespace LaBussDeviceStub
         public IxnemexInfoDefs.SoftFeatures SoftFeatures { get; }
 
         public IReadOnlyList<StubTask> Tasks { get; }
+
+        /// <summary>
+        /// It holds an "AppFeat" file from the start.
+        /// </summary>
+        public StubFileStore FileStore { get; }
+
+        public StubDataLog DataLog { get; }
 
         /// <summary>
         /// How many Upload1 and Upload2 requests it has answered.
@@ -190,6 +201,10 @@ namespace LaBussDeviceStub
                         return new[] { LaBussProtocol.EncodeSwIdInformation(Encoding.ASCII.GetBytes($"05={_name}\020={(uint)SoftFeatures:X}\0")) };
                     case LaBussTelegram.Fumogram:
                         return new[] { LaBussProtocol.EncodeFumogram(0, AnswerFumogram(data), false) };
+                    case LaBussTelegram.Log:
+                        return new[] { DataLog.Answer(transmit, frame[2], frame[3], data) };
+                    case LaBussTelegram.FileXfer:
+                        return FileStore.Answer(frame[2], data);
                     default:
                         return new byte[0][];
                 }
