@@ -14,10 +14,19 @@ namespace ObbeNiaTest.LeProt
     /// </summary>
     internal sealed class LeProtSession : IDisposable
     {
+        /// <summary>
+        /// CreateCommunicator and Close share a static cache without locking, and test classes run
+        /// in parallel.
+        /// </summary>
+        private static readonly object CacheLock = new object();
+
         public LeProtSession(IxnemexInfoDefs.SoftFeatures softFeatures)
         {
             Stub = new LaBussDevice("T" + Guid.NewGuid().ToString("N"), softFeatures);
-            Communicator = LeProtBaseCommunicator.CreateCommunicator(new TransportConfigWifi(null, null, Stub.EndPoint));
+            lock (CacheLock)
+            {
+                Communicator = LeProtBaseCommunicator.CreateCommunicator(new TransportConfigWifi(null, null, Stub.EndPoint));
+            }
             Communicator.Open(Stub.EndPoint.ToString());
             Device = (LeProtDevice)Communicator.CreateDevice(1);
             Device.CachingIntervalMs = 5;
@@ -40,7 +49,10 @@ namespace ObbeNiaTest.LeProt
             }
             finally
             {
-                Communicator.Close();
+                lock (CacheLock)
+                {
+                    Communicator.Close();
+                }
                 Stub.Dispose();
             }
         }
