@@ -21,18 +21,23 @@ namespace LaBussDeviceStub
     /// </summary>
     public sealed class LaBussDevice : IDisposable
     {
+        /// <summary>
+        /// Its bus address.
+        /// </summary>
+        private const byte Address = 1;
+
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly FumoSlaveProtocol _fumo;
         private readonly string _name;
+        private readonly IxnemexInfoDefs.SoftFeatures _softFeatures;
         private readonly object _lock = new object();
         private TcpClient _client;
 
-        public LaBussDevice(string name, IxnemexInfoDefs.SoftFeatures softFeatures, byte address = 1)
+        public LaBussDevice(string name, IxnemexInfoDefs.SoftFeatures softFeatures)
         {
             _name = name;
-            SoftFeatures = softFeatures;
-            Address = address;
-            _fumo = new FumoSlaveProtocol(address);
+            _softFeatures = softFeatures;
+            _fumo = new FumoSlaveProtocol(Address);
             Tasks = new[]
             {
                 new StubTask("Ctrl",
@@ -52,10 +57,6 @@ namespace LaBussDeviceStub
         }
 
         public IPEndPoint EndPoint => (IPEndPoint)_listener.LocalEndpoint;
-
-        public byte Address { get; }
-
-        public IxnemexInfoDefs.SoftFeatures SoftFeatures { get; }
 
         public IReadOnlyList<StubTask> Tasks { get; }
 
@@ -198,7 +199,7 @@ namespace LaBussDeviceStub
                         // A call-up is acknowledged; the master's own ack is a request and gets nothing.
                         return transmit ? new[] { LaBussProtocol.SlaveEncodeAck(true) } : new byte[0][];
                     case LaBussTelegram.SwId:
-                        return new[] { LaBussProtocol.EncodeSwIdInformation(Encoding.ASCII.GetBytes($"05={_name}\020={(uint)SoftFeatures:X}\0")) };
+                        return new[] { LaBussProtocol.EncodeSwIdInformation(Encoding.ASCII.GetBytes($"05={_name}\020={(uint)_softFeatures:X}\0")) };
                     case LaBussTelegram.Fumogram:
                         return new[] { LaBussProtocol.EncodeFumogram(0, AnswerFumogram(data), false) };
                     case LaBussTelegram.Log:
