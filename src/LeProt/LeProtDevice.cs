@@ -5,6 +5,7 @@ using Ixnemex.Core.Data;
 using Ixnemex.Device;
 using Ixnemex.Device.LeProt;
 using ObbeNia.LeProt;
+using ObbeNia.MiroTra;
 using Ixnemex.Common.Logging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -250,7 +251,7 @@ namespace ObbeNia.LeProt
             ConnectTimeOutMs = DefaultConnectTimeOutMs;
             CompatibilityMode = LeProtCompatibilityMode.None;
 
-            if (Address < 0 && Address > 63)
+            if (Address < 0 || Address > 63)
                 throw new CommunicationException("Invalid slave address (0 - 63)");
 
             _leProtMaster = leProtMaster;

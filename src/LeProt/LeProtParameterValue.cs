@@ -326,14 +326,13 @@ namespace ObbeNia.LeProt
                 case ParameterType.UChar:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToByte(value));
+                        return BcdBitConverter.GetBytes(Convert.ToByte(value));
                     }
                     else
                     {
-                        // The round-trip cast is the range check: 300 gives (byte)44, which is not
-                        // equal, so it throws. The fraction is cut off, not rounded.
-                        if ((long)value == (byte)value) return new byte[1] { (byte)value };
-                        else throw new OverflowException("Conversion to byte: value " + value + " not in range");
+                        // Convert.ToByte rounds like the wider types below and throws
+                        // OverflowException outside the range, e.g. for 300.
+                        return new byte[1] { Convert.ToByte(value) };
                     }
                 case ParameterType.Char:
                     if (Parameter.BcdEncoded)
@@ -342,14 +341,13 @@ namespace ObbeNia.LeProt
                     }
                     else
                     {
-                        if ((long)value == (sbyte)value) return new byte[1] { (byte)value };
-                        else throw new OverflowException("Conversion to sbyte: value " + value + " not in range");
+                        return new byte[1] { (byte)Convert.ToSByte(value) };
                     }
                 case ParameterType.UShort:
                 case ParameterType.ObsoleteUShort:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt16(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt16(value));
                     }
                     else
                     {
@@ -370,7 +368,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.UInt:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt32(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt32(value));
                     }
                     else
                     {
@@ -393,7 +391,7 @@ namespace ObbeNia.LeProt
                 case ParameterType.ULong64:
                     if (Parameter.BcdEncoded)
                     {
-                        return Common.Utilities.BcdBitConverter.GetBytes(Convert.ToUInt64(value));
+                        return BcdBitConverter.GetBytes(Convert.ToUInt64(value));
                     }
                     else
                     {
