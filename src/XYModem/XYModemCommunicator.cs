@@ -98,7 +98,7 @@ namespace ObbeNia.XYModem
         _transportStream = null;
 
         Error.Instance.Report(e);
-        throw new Communication.CommunicationException(e.Message);
+        throw new CommunicationException(e.Message);
       }
 
       // Pass it on to the XYModem Master
@@ -113,7 +113,7 @@ namespace ObbeNia.XYModem
     /// <param name="valueInfos">Ignored.</param>
     /// </summary>
     /// <returns></returns>
-    public override Communication.Device CreateDevice(int address, ValueInfo[] valueInfos)
+    public override Device CreateDevice(int address, ValueInfo[] valueInfos)
     {
       log.LogWarning($"CreateDevice called with unused parameters - use CreateDevice().");
       return CreateDevice();
@@ -123,7 +123,7 @@ namespace ObbeNia.XYModem
     /// Factory method to create the XYModem device.
     /// </summary>
     /// <returns></returns>
-    public Communication.Device CreateDevice()
+    public Device CreateDevice()
     {
       log.LogDebug("CreateDevice() called.");
       // Each call returns a new device sharing the same master and stream.

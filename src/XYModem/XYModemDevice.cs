@@ -8,7 +8,6 @@ namespace ObbeNia.XYModem
     using System.Threading.Tasks;
     using Ixnemex.Core.Data;
     using Microsoft.Extensions.Logging;
-    using IO.Ports;
 
     /// <summary>
     /// Device for XYModem communication with a remote endpoint using a termninal program for sending and receiving
@@ -17,7 +16,7 @@ namespace ObbeNia.XYModem
     public class XYModemDevice : Device, IFileStreamFactory, XYModemMaster.ITransferInfo
     {
         // Logger.
-        private readonly ILogger log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice");
+        private readonly ILogger log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice");
 
         /// <summary>
         /// Features for plain X-Modem protocol: No CRC-16 and no 1K block payload. 
@@ -602,7 +601,7 @@ namespace ObbeNia.XYModem
         {
             #region Logger
 
-            private readonly ILogger log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileReceiveInfo");
+            private readonly ILogger log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileReceiveInfo");
 
             #endregion
 
@@ -2115,7 +2114,7 @@ namespace ObbeNia.XYModem
             /// <summary>
             /// Logger.
             /// </summary>
-            private readonly ILogger _log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileTransmitInfo");
+            private readonly ILogger _log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileTransmitInfo");
 
             /// <summary>
             /// Files to transmit if first transmitted one has been acknowledged.

@@ -75,7 +75,7 @@ namespace ObbeNia.XYModem
 		}
 
 		internal void TransmitPacket(XYModemPacket packet, XYModemFeatures features,
-			Int32 flushTimeout)
+			Int32 flushTimeout = 0)
 		{
 			_log?.LogDebug("TransmitPacket(packet={0}, features={1}) called.", packet, features);
 
