@@ -1391,6 +1391,9 @@ namespace ObbeNia.XYModem
 
                                 // Remove support for file info block.
                                 this._fileReceiveInfo.Features &= ~XYModemFeatures.FileInfoBlock;
+
+                                // X-Modem has no block 0: this first block is data block 1, written below.
+                                this._fileReceiveInfo.CurrentBlockNumber = fileBlock.BlockNumber;
                             }
 
                             // Fix file name - empty/missing/invalid means no file name.
@@ -2652,7 +2655,14 @@ namespace ObbeNia.XYModem
                 this._fileTransmitInfo.CurrentFileStream.Close();
                 this._fileTransmitInfo.CurrentFileStream = null;
                 // The stream closes before EOT is sent. A retried EOT therefore never touches the
-                // file.
+                // file. Y-Modem's end-of-batch block ends the transfer without an EOT.
+                if (this._fileTransmitInfo.Files[this._fileTransmitInfo.CurrentFileIndex] == null && (this._fileTransmitInfo.Features & XYModemFeatures.FileInfoBlock) != 0)
+                {
+                    this.NotifyTransmissionFinished();
+                    this.SetState(State.Idle);
+                    this._fileTransmitInfo = null;
+                    return;
+                }
                 this.SetState(State.TxEndOfTransmission);
             }
 
