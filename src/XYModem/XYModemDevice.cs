@@ -8,7 +8,6 @@ namespace ObbeNia.XYModem
     using System.Threading.Tasks;
     using Ixnemex.Core.Data;
     using Microsoft.Extensions.Logging;
-    using IO.Ports;
 
     /// <summary>
     /// Device for XYModem communication with a remote endpoint using a termninal program for sending and receiving
@@ -17,7 +16,7 @@ namespace ObbeNia.XYModem
     public class XYModemDevice : Device, IFileStreamFactory, XYModemMaster.ITransferInfo
     {
         // Logger.
-        private readonly ILogger log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice");
+        private readonly ILogger log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice");
 
         /// <summary>
         /// Features for plain X-Modem protocol: No CRC-16 and no 1K block payload. 
@@ -602,7 +601,7 @@ namespace ObbeNia.XYModem
         {
             #region Logger
 
-            private readonly ILogger log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileReceiveInfo");
+            private readonly ILogger log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileReceiveInfo");
 
             #endregion
 
@@ -1392,6 +1391,9 @@ namespace ObbeNia.XYModem
 
                                 // Remove support for file info block.
                                 this._fileReceiveInfo.Features &= ~XYModemFeatures.FileInfoBlock;
+
+                                // X-Modem has no block 0: this first block is data block 1, written below.
+                                this._fileReceiveInfo.CurrentBlockNumber = fileBlock.BlockNumber;
                             }
 
                             // Fix file name - empty/missing/invalid means no file name.
@@ -2115,7 +2117,7 @@ namespace ObbeNia.XYModem
             /// <summary>
             /// Logger.
             /// </summary>
-            private readonly ILogger _log = Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileTransmitInfo");
+            private readonly ILogger _log = Ixnemex.Common.Logging.ApplicationLogging.CreateLogger("Log.ObbeNia.XYModem.XYModemDevice.FileTransmitInfo");
 
             /// <summary>
             /// Files to transmit if first transmitted one has been acknowledged.
@@ -2653,7 +2655,14 @@ namespace ObbeNia.XYModem
                 this._fileTransmitInfo.CurrentFileStream.Close();
                 this._fileTransmitInfo.CurrentFileStream = null;
                 // The stream closes before EOT is sent. A retried EOT therefore never touches the
-                // file.
+                // file. Y-Modem's end-of-batch block ends the transfer without an EOT.
+                if (this._fileTransmitInfo.Files[this._fileTransmitInfo.CurrentFileIndex] == null && (this._fileTransmitInfo.Features & XYModemFeatures.FileInfoBlock) != 0)
+                {
+                    this.NotifyTransmissionFinished();
+                    this.SetState(State.Idle);
+                    this._fileTransmitInfo = null;
+                    return;
+                }
                 this.SetState(State.TxEndOfTransmission);
             }
 
