@@ -43,7 +43,7 @@ namespace ObbeNia
         public static double ReadValueAsDouble(this IDevice device, String id, bool forceRead = false)
         {
             // A value that is not set becomes a CommunicationException rather than NaN or 0.
-            return Device.NullableToDouble(device.ReadValue(id, forceRead).ToDouble());
+            return Device.NullableToDouble(device.ReadValue(id, forceRead)?.ToDouble());
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace ObbeNia
         /// <exception cref="ObbeNia.CommunicationException">Couldn't communicate with the connected device.</exception>
         public static double ReadValueAsDouble(this IDevice device, ValueInfo valueInfo, bool forceRead = false)
         {
-            return Device.NullableToDouble(device.ReadValue(valueInfo, forceRead).ToDouble());
+            return Device.NullableToDouble(device.ReadValue(valueInfo, forceRead)?.ToDouble());
         }
 
         /// <summary>

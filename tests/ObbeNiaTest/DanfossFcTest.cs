@@ -122,6 +122,7 @@ namespace ObbeNiaTest
                 Assert.Empty(device.ReadValues(new ValueInfo[] { Speed }, true, null));
                 Assert.Equal(1, timeouts);
                 Assert.Equal(1u, device.ResponseTimeoutCount);
+                Assert.Throws<CommunicationException>(() => device.ReadValueAsDouble("speed", true));
             }, deviceAddress: 2, responseTimeout: 100);
         }
     }
