@@ -129,10 +129,10 @@ namespace ObbeNia.Utilities
 
                 string name = System.IO.Path.GetFileName(path1);
                 // MakeRelativeUri keeps the last segment of path1 when that segment has no
-                // trailing separator, so that leading "name\" prefix is removed here.
+                // trailing separator, so that leading "name" and separator prefix is removed here.
                 if (!string.IsNullOrEmpty(name) && result.StartsWith(name))
                 {
-                    result = result.Replace(string.Format(@"{0}\",name),"");
+                    result = result.Replace(string.Format("{0}{1}", name, System.IO.Path.DirectorySeparatorChar), "");
                 }
             }
             catch (Exception e)
