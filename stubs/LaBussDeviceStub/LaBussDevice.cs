@@ -16,8 +16,8 @@ namespace LaBussDeviceStub
 {
     /// <summary>
     /// A La-Buss device listening on a free TCP port of 127.0.0.1. It answers Call, SwId, Upload1,
-    /// Upload2, GetRaw and SetPar from its table, FileXfer from its file store and Log from its data
-    /// log, and ignores the master's acks.
+    /// Upload2, GetRaw and SetPar from its table, FileXfer from its file store, Log from its data
+    /// log and the ChangeBaudrate command, and ignores the master's acks.
     /// </summary>
     public sealed class LaBussDevice : IDisposable
     {
@@ -71,6 +71,11 @@ namespace LaBussDeviceStub
         /// How many Upload1 and Upload2 requests it has answered.
         /// </summary>
         public int Uploads { get; private set; }
+
+        /// <summary>
+        /// The speed step of the last ChangeBaudrate command, if one came.
+        /// </summary>
+        public byte? BaudrateStep { get; private set; }
 
         /// <summary>
         /// A copy of the raw value of the parameter "task.name".
@@ -206,6 +211,9 @@ namespace LaBussDeviceStub
                         return new[] { DataLog.Answer(transmit, frame[2], frame[3], data) };
                     case LaBussTelegram.FileXfer:
                         return FileStore.Answer(frame[2], data);
+                    case LaBussTelegram.Command when frame[2] == (byte)CommandOffset.ChangeBaudrate:
+                        BaudrateStep = data[0];
+                        return new[] { LaBussProtocol.SlaveEncodeAck(false) };
                     default:
                         return new byte[0][];
                 }

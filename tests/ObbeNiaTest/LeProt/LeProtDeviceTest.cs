@@ -67,6 +67,15 @@ namespace ObbeNiaTest.LeProt
         }
 
         [Fact]
+        public void ConnectSwitchesABaudrateSwitchDeviceToTheMaximumRate()
+        {
+            using var session = new LeProtSession(IxnemexInfoDefs.SoftFeatures.BaudrateSwitch);
+
+            Assert.Equal(LaBussProtocol.SpeedSteps[115200], session.Stub.BaudrateStep);
+            Assert.Equal(21.5, session.Device.ReadValueAsDouble("Ctrl.Temp", true));
+        }
+
+        [Fact]
         public void RefusesAnUnknownIdAndAnAddressOutsideTheBus()
         {
             using var session = new LeProtSession(IxnemexInfoDefs.SoftFeatures.None);
