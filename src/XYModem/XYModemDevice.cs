@@ -520,11 +520,12 @@ namespace ObbeNia.XYModem
                     // Notify reception or transmission failed.
                     if (this._fileTransmitInfo != null)
                     {
+                        this._fileTransmitInfo.CurrentFileStream?.Close();
                         this.NotifyTransmissionFailed(XYModemTransmissionErrorType.CancelLocal, string.Empty);
                     }
                     else if (this._fileReceiveInfo != null)
                     {
-
+                        this._fileReceiveInfo.Dispose();
                         this.NotifyReceptionFailed(XYModemReceptionErrorType.CancelLocal, string.Empty);
                     }
 
@@ -1699,7 +1700,8 @@ namespace ObbeNia.XYModem
                         detail = packet.PacketTypeName;
                     }
 
-                    // Notify failed.
+                    // Notify failed, with the partly written file closed.
+                    this._fileReceiveInfo.Dispose();
                     this.NotifyReceptionFailed(errorType, detail);
 
                     // Transmit cancel.
@@ -2736,6 +2738,7 @@ namespace ObbeNia.XYModem
                 {
                     // Notify failed.
                     this.log.LogWarning($"HandleState_TxTransmittingBlocks: Transfer cancelled by remote end.");
+                    this._fileTransmitInfo.CurrentFileStream.Close();
                     this.NotifyTransmissionFailed(XYModemTransmissionErrorType.CancelRemote, string.Empty);
 
                     // Set idle.
@@ -2763,6 +2766,7 @@ namespace ObbeNia.XYModem
                 this.log.LogWarning($"HandleState_TxTransmittingBlocks: Timeout.");
 
                 // Notify failed.
+                this._fileTransmitInfo.CurrentFileStream.Close();
                 this.NotifyTransmissionFailed(XYModemTransmissionErrorType.Timeout, string.Empty);
 
                 // Set idle.

@@ -146,23 +146,51 @@ namespace ObbeNiaTest
             });
         }
 
-        [Fact]
-        public void CancelTransferEndsARunningTransmissionWithCancelLocal()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CancelTransferEndsARunningTransferWithCancelLocalAndTheFileClosed(bool hostSends)
         {
             WithDevice((device, peer, folder) =>
             {
                 var path = WriteFile(folder, "data.bin", 64 * 1024);
+                var file = hostSends ? path : Path.Combine(folder, "in", "data.bin");
                 var progressed = new TaskCompletionSource<bool>();
-                var failed = new TaskCompletionSource<XYModemTransmissionFailedEventArgs>();
+                var failed = new TaskCompletionSource<(Enum, bool)>();
+                // The file must be closed by the time the failure is raised: an exclusive open succeeds.
+                bool OpensExclusively()
+                {
+                    try
+                    {
+                        File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
+                        return true;
+                    }
+                    catch (IOException)
+                    {
+                        return false;
+                    }
+                }
                 device.TransmissionProgress += (s, e) => { if (e.BytesTransmittedCurrentFile > 0) progressed.TrySetResult(true); };
-                device.TransmissionFailed += (s, e) => failed.TrySetResult(e);
-                Task.Run(() => peer.Receive(false));
-                device.TransmitFileBegin(path, XYModemDevice.XModemCrc);
+                device.ReceptionProgress += (s, e) => { if (e.BytesReceivedCurrentFile > 0) progressed.TrySetResult(true); };
+                device.TransmissionFailed += (s, e) => failed.TrySetResult((e.ErrorType, OpensExclusively()));
+                device.ReceptionFailed += (s, e) => failed.TrySetResult((e.ErrorType, OpensExclusively()));
+                if (hostSends)
+                {
+                    Task.Run(() => peer.Receive(false));
+                    device.TransmitFileBegin(path, XYModemDevice.XModemCrc);
+                }
+                else
+                {
+                    Task.Run(() => peer.Send(new[] { path }, true, false));
+                    device.ReceiveFilesBegin(Path.Combine(folder, "in"));
+                }
                 Await(progressed);
 
                 device.CancelTransfer();
 
-                Assert.Equal(XYModemTransmissionErrorType.CancelLocal, Await(failed).ErrorType);
+                var (errorType, opened) = Await(failed);
+                Assert.Equal(hostSends ? (Enum)XYModemTransmissionErrorType.CancelLocal : XYModemReceptionErrorType.CancelLocal, errorType);
+                Assert.True(opened);
                 Assert.False(device.IsTransferActive);
             });
         }
