@@ -14,7 +14,7 @@ namespace ObbeNiaTest
     {
         // A connected device on a master opened on one end of the line, the peer on the other
         // end, and a fresh folder with an empty "in" folder to receive into.
-        private static void WithDevice(Action<XYModemDevice, XYModemPeer, string> body)
+        private static void WithDevice(Action<XYModemDevice, XYModemPeer, string> body, Func<Stream, Stream> peerLine = null)
         {
             DuplexStream.CreatePair(out var hostEnd, out var peerEnd);
             var master = new XYModemMaster();
@@ -26,7 +26,7 @@ namespace ObbeNiaTest
             try
             {
                 device.Connect(CancellationToken.None, null, null);
-                body(device, new XYModemPeer(peerEnd) { TimeoutMsec = 500 }, folder);
+                body(device, new XYModemPeer(peerLine?.Invoke(peerEnd) ?? peerEnd) { TimeoutMsec = 500 }, folder);
             }
             finally
             {
@@ -35,6 +35,40 @@ namespace ObbeNiaTest
                 peerEnd.Dispose();
                 Directory.Delete(folder, true);
             }
+        }
+
+        // The peer's end of the line that passes the peer's first writes and holds the later ones
+        // until Release, so that a transfer is still running however late its events are handled.
+        private sealed class GatedLine : Stream
+        {
+            private readonly Stream _line;
+            private readonly ManualResetEventSlim _released = new ManualResetEventSlim();
+            private int _writes;
+
+            public GatedLine(Stream line, int passedWrites)
+            {
+                _line = line;
+                _writes = -passedWrites;
+            }
+
+            public void Release() => _released.Set();
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (Interlocked.Increment(ref _writes) > 0) _released.Wait();
+                _line.Write(buffer, offset, count);
+            }
+
+            public override int Read(byte[] buffer, int offset, int count) => _line.Read(buffer, offset, count);
+            public override int ReadTimeout { get => _line.ReadTimeout; set => _line.ReadTimeout = value; }
+            public override bool CanRead => true;
+            public override bool CanWrite => true;
+            public override bool CanSeek => false;
+            public override long Length => _line.Length;
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() => _line.Flush();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
         }
 
         private static T Await<T>(TaskCompletionSource<T> raised)
@@ -151,6 +185,8 @@ namespace ObbeNiaTest
         [InlineData(false)]
         public void CancelTransferEndsARunningTransferWithCancelLocalAndTheFileClosed(bool hostSends)
         {
+            // The peer's request and first three ACKs, or its block 0 and first three data blocks, pass.
+            GatedLine line = null;
             WithDevice((device, peer, folder) =>
             {
                 var path = WriteFile(folder, "data.bin", 64 * 1024);
@@ -192,7 +228,8 @@ namespace ObbeNiaTest
                 Assert.Equal(hostSends ? (Enum)XYModemTransmissionErrorType.CancelLocal : XYModemReceptionErrorType.CancelLocal, errorType);
                 Assert.True(opened);
                 Assert.False(device.IsTransferActive);
-            });
+                line.Release();
+            }, peerEnd => line = new GatedLine(peerEnd, 4));
         }
 
         [Theory]
