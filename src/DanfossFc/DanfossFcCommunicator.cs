@@ -97,8 +97,9 @@ namespace ObbeNia.DanfossFc
 			}
 			catch (Exception ex)
 			{
-				// Cleared so a failed open leaves no stream half set up; the error is reported and
-				// then rethrown.
+				// Closed and cleared so a failed open leaves no stream half set up and the port
+				// free; the error is reported and then rethrown.
+				_transportStream?.Close();
 				_transportStream = null;
 				Error.Instance.Report(ex);
 				throw;

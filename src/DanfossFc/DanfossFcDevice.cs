@@ -203,7 +203,7 @@ namespace ObbeNia.DanfossFc
 
                                     // result is null, among other cases, when the checksum fails
                                     // or the reply command is unknown; status and speed then come
-                                    // back as 0.
+                                    // back as 0 and are not taken.
                                     if (result != null)
                                     {
                                         _log.LogDebug(
@@ -232,19 +232,22 @@ namespace ObbeNia.DanfossFc
                                 break;
                             }
 
-                            // Set once and never reset, so status and speed are pushed on every
-                            // later iteration too.
-                            updated = true;
+                            // Set by each read, so status and speed are pushed only while the
+                            // last read gave a valid reply.
+                            updated = result != null;
 
-                        // A null result decodes to NaN, or to an empty string for text, and still
-                        // goes through the update strategy.
+                        // A null result decodes to NaN, or to an empty string for text, and leaves
+                        // the cached value as it is.
                         var dataElement = new DanfossFcValue(info);
 
                         // Decode data.
                         dataElement.Decode(result);
 
                         // If cached value exists already, it should only be updated if the value changed.
-                        ValueUpdateStrategy.UpdateValue(dataElement, _cache, OnValueChanged);
+                        if (result != null)
+                        {
+                            ValueUpdateStrategy.UpdateValue(dataElement, _cache, OnValueChanged);
+                        }
                     }
                 }
 

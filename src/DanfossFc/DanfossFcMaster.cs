@@ -180,7 +180,15 @@ namespace ObbeNia.DanfossFc
                 // example, LGE 14 gives 16 bytes in total.
                 while (expectedLength == 0 || result.Count < expectedLength)
                 {
-                    result.Add((byte) _transportStream.ReadByte());
+                    var next = _transportStream.ReadByte();
+
+                    // The end of the stream, such as a dropped link, is no reply.
+                    if (next < 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
+
+                    result.Add((byte) next);
 
                     if (expectedLength == 0)
                     {

@@ -19,6 +19,7 @@ namespace ObbeNia.DanfossFc
         private const ushort ReadText = 0x000F; // Used to read a text string.
 
         private const ushort ParameterWordTransferred = 0x0001; // Read or written word is a numeric parameter value.
+        private const ushort ParameterDoubleWordTransferred = 0x0002; // Read or written double word is a numeric parameter value.
         private const ushort TextTransferred = 0x000F; // Read or written word is text.
 
         /// <summary>
@@ -199,7 +200,7 @@ namespace ObbeNia.DanfossFc
                 {
                     var pke = ToUshortSwapEndianess(danfossFcResponse, positionStx);
                     // Only the top four bits select the reply type, and any command other than the
-                    // two handled gives false.
+                    // three handled gives false.
                     var commandByte = (ushort) (pke >> 12);
 
                     success = true;
@@ -207,6 +208,7 @@ namespace ObbeNia.DanfossFc
                     switch (commandByte)
                     {
                         case ParameterWordTransferred:
+                        case ParameterDoubleWordTransferred:
                             // PWE at offsets 7..10 is reversed into little-endian order for
                             // BitConverter. A shorter reply still returns success, with value
                             // null.

@@ -14,7 +14,7 @@ namespace FcDriveStub
     {
         private const byte Stx = 0x02;
         private const int ReadValue = 0x1, WriteValue = 0xE, ReadText = 0xF;
-        private const int ValueTransferred = 0x1, CannotPerform = 0x7, TextTransferred = 0xF;
+        private const int ValueTransferred = 0x1, DoubleWordTransferred = 0x2, CannotPerform = 0x7, TextTransferred = 0xF;
         private const int IllegalParameterNumber = 0;
 
         /// <summary>
@@ -143,7 +143,9 @@ namespace FcDriveStub
                     }
                     else if ((command == ReadValue || command == WriteValue) && data.Length == 4)
                     {
-                        reply = Reply(ValueTransferred, parameter, telegram, data);
+                        // A value that does not fit in a word goes back as a double word.
+                        var value = data[0] << 24 | data[1] << 16 | data[2] << 8 | data[3];
+                        reply = Reply(value == (short)value ? ValueTransferred : DoubleWordTransferred, parameter, telegram, data);
                     }
                 }
             }

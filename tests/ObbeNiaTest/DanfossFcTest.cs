@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using FcDriveStub;
@@ -46,7 +47,30 @@ namespace ObbeNiaTest
         public void ReadValuesGivesScaledNumbersAndText()
         {
             WithDrive((drive, communicator, device) =>
-                Assert.Equal(new object[] { 1500.0, -2.5, "FC-302" }, Read(device, Speed, Ramp, Name)));
+            {
+                Assert.Equal(new object[] { 1500.0, -2.5, "FC-302" }, Read(device, Speed, Ramp, Name));
+
+                // Beyond a word, the drive answers with the double-word reply code.
+                drive.SetNumeric(341, 2, 123456);
+                Assert.Equal(new object[] { 1234.56 }, Read(device, Ramp));
+            });
+        }
+
+        [Fact]
+        public void ARefusedReadKeepsTheCachedValueAndTheStatus()
+        {
+            WithDrive((drive, communicator, device) =>
+            {
+                device.ControlWord = 0x047F;
+                Read(device, Speed);
+                var statusWord = device.StatusWord;
+
+                // Text where a number is asked for: the drive answers that it cannot perform it.
+                drive.SetText(102, 0, "x");
+
+                Assert.Equal(new object[] { 1500.0 }, Read(device, Speed));
+                Assert.Equal(statusWord, device.StatusWord);
+            });
         }
 
         [Fact]
@@ -124,6 +148,20 @@ namespace ObbeNiaTest
                 Assert.Equal(1u, device.ResponseTimeoutCount);
                 Assert.Throws<CommunicationException>(() => device.ReadValueAsDouble("speed", true));
             }, deviceAddress: 2, responseTimeout: 100);
+        }
+
+        [Fact]
+        public void ReadOnALineThatHasEndedRaisesResponseTimeout()
+        {
+            var master = new DanfossFcMaster();
+            master.Open(new MemoryStream(), "ended");
+            var device = new DanfossFcDevice(1, master, new ValueInfo[] { Speed });
+            var timeouts = 0;
+            device.ResponseTimeout += (sender, e) => timeouts++;
+
+            Assert.Empty(device.ReadValues(new ValueInfo[] { Speed }, true, null));
+            Assert.Equal(1, timeouts);
+            master.Close();
         }
     }
 }
