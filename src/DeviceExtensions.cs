@@ -55,7 +55,7 @@ namespace ObbeNia
         /// <exception cref="ObbeNia.CommunicationException">Couldn't communicate with the connected device.</exception>
         public static string ReadValueAsString(this IDevice device, String id, bool forceRead = false)
         {
-            return device.ReadValue(id, forceRead).ToString();
+            return device.ReadValue(id, forceRead)?.ToString() ?? throw new CommunicationException("String value not set.");
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace ObbeNia
         /// <exception cref="ObbeNia.CommunicationException">Couldn't communicate with the connected device.</exception>
         public static string ReadValueAsString(this IDevice device, ValueInfo parameter, bool forceRead = false)
         {
-            return device.ReadValue(parameter, forceRead).ToString();
+            return device.ReadValue(parameter, forceRead)?.ToString() ?? throw new CommunicationException("String value not set.");
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace ObbeNia
             for (int i = 0; i < valueInfos.Length; i++)
             {
                 // Any single value that is not set makes the whole batch throw.
-                values[i] = Device.NullableToDouble(result[i].ToDouble());
+                values[i] = Device.NullableToDouble(result[i]?.ToDouble());
             }
 
             return values;
@@ -210,8 +210,8 @@ namespace ObbeNia
             {
                 if (result[i] == null)
                 {
-                    // Only logged here. The ToString on the next line still throws for this entry.
                     _log.LogError($"ReadValuesAsString: parameterValues[{i}] is null.");
+                    throw new CommunicationException("Not all parameter values could be read.");
                 }
                 values[i] = result[i].ToString();
             }

@@ -65,8 +65,8 @@ namespace ObbeNia
     /// <returns></returns>
     public override string ToString()
     {
-      // The parameterless constructor leaves EndPoint null, so without a Name this throws.
-      return string.Concat(Name ?? EndPoint.ToString());
+      // The parameterless constructor leaves EndPoint null, so without a Name this is empty.
+      return string.Concat(Name ?? EndPoint?.ToString());
     }
   }
 }

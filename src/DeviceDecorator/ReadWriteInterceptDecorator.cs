@@ -44,11 +44,12 @@ namespace ObbeNia.DeviceDecorator
 				lock (this)
 				{
 					// Removing when nothing is attached does nothing, which keeps the count from
-					// going negative.
+					// going negative. The count is that of the listeners still attached, so removing
+					// one that is not attached changes nothing.
 					if (_innerValueListenerCount > 0)
 					{
 						_innerValueChanged -= value;
-						_innerValueListenerCount--;
+						_innerValueListenerCount = _innerValueChanged?.GetInvocationList().Length ?? 0;
 
 						if (_innerValueListenerCount == 0)
 						{

@@ -150,8 +150,9 @@ namespace ObbeNia.IO
             }
 
             // Subscribed before base.Open so that events raised right after opening are forwarded.
-            // Close removes the handler again, which keeps a reopened port from forwarding each
-            // event twice.
+            // Close removes the handler again, and so does the line below after a failed Open,
+            // which keeps a reopened port from forwarding each event twice.
+            base.DataReceived -= PortDataReceived;
             base.DataReceived += PortDataReceived;
             base.Open();
         }

@@ -23,10 +23,20 @@ namespace ObbeNia.IO
         public override int WriteTimeout { get => _comPort.WriteTimeout; set => _comPort.WriteTimeout = value; }
 
         /// <summary>
-        /// Discards pending input instead of writing output. Any code that calls Flush expecting it
-        /// to send data gets the opposite effect.
+        /// Sends any buffered output; received input stays to be read. DiscardInBuffer drops it.
         /// </summary>
         public override void Flush()
+        {
+            if (_comPort.IsOpen)
+            {
+                _comPort.BaseStream.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Discards pending input.
+        /// </summary>
+        public void DiscardInBuffer()
         {
             try
             {
@@ -76,11 +86,6 @@ namespace ObbeNia.IO
         }
 
         public bool IsOpen => _comPort.IsOpen;
-
-        public void DiscardInBuffer()
-        {
-            Flush();
-        }
 
         /// <summary>
         /// Reused one-byte buffer. Concurrent ReadByte calls on the same instance would share it.

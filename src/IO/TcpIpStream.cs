@@ -82,9 +82,9 @@ namespace ObbeNia.IO
 							}
 						}
 
-						// Closing here keeps a half-open attempt from lingering into the next loop
-						// pass.
-						if (!connected)
+						// Closing here keeps a half-open or failed attempt from lingering into the
+						// next loop pass.
+						if (!connected || !_tcpClient.Connected)
 							_tcpClient.Close();
 
 						if (_tcpClient.Client != null && _tcpClient.Client.Connected)

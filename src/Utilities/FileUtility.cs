@@ -130,9 +130,9 @@ namespace ObbeNia.Utilities
                 string name = System.IO.Path.GetFileName(path1);
                 // MakeRelativeUri keeps the last segment of path1 when that segment has no
                 // trailing separator, so that leading "name" and separator prefix is removed here.
-                if (!string.IsNullOrEmpty(name) && result.StartsWith(name))
+                if (!string.IsNullOrEmpty(name) && result.StartsWith(string.Format("{0}{1}", name, System.IO.Path.DirectorySeparatorChar)))
                 {
-                    result = result.Replace(string.Format("{0}{1}", name, System.IO.Path.DirectorySeparatorChar), "");
+                    result = result.Substring(name.Length + 1);
                 }
             }
             catch (Exception e)

@@ -22,8 +22,8 @@ namespace ObbeNia.Utilities
             return true;
         }
         /// <summary>
-        /// Only "1" or "true", ignoring case, gives true. Any other value, including "0" and
-        /// "false", throws.
+        /// Only "1" or "true", ignoring case, gives true, and "0" or "false" false. Any other value
+        /// throws.
         /// </summary>
         internal static bool ParseBool(this XElement parentElement, string childName, bool mandatory = true)
         {
@@ -36,7 +36,9 @@ namespace ObbeNia.Utilities
                 {
                     value = true;
                 }
-                else InvalidValue(childElement.Value, parentElement.Name, childElement.Name);
+                else if (string.Compare(childElement.Value, "0", StringComparison.InvariantCultureIgnoreCase) != 0 &&
+                    string.Compare(childElement.Value, "false", StringComparison.InvariantCultureIgnoreCase) != 0)
+                    InvalidValue(childElement.Value, parentElement.Name, childElement.Name);
             }
             else if (mandatory) MissingElement(childName, parentElement.Name);
             else value = false;

@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace FcDriveStub
 {
-    internal sealed class PseudoTerminal : IDisposable
+    public sealed class PseudoTerminal : IDisposable
     {
         private const int O_RDWR = 2;
         private const int O_NOCTTY = 0x100;

@@ -13,6 +13,7 @@ namespace ObbeNiaTest
             var basePath = Path.Combine(root, "srv", "drives");
 
             Assert.Equal(Path.Combine("fc7", "params.xml"), FileUtility.GetRelativePath(basePath, Path.Combine(basePath, "fc7", "params.xml")));
+            Assert.Equal(Path.Combine("fc7", "drives", "params.xml"), FileUtility.GetRelativePath(basePath, Path.Combine(basePath, "fc7", "drives", "params.xml")));
         }
     }
 }

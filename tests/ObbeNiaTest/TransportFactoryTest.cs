@@ -13,6 +13,8 @@ namespace ObbeNiaTest
         [Fact]
         public void TcpConfigGivesAStreamThatExchangesBytesWithTheListener()
         {
+            Assert.Empty(new TransportConfigTcp().ToString());
+
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try

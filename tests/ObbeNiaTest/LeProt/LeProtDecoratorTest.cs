@@ -29,6 +29,12 @@ namespace ObbeNiaTest.LeProt
                     change.Set();
             };
 
+            // Removing a listener twice leaves the others attached.
+            EventHandler<EventArgs> other = (sender, e) => { };
+            decorator.ValueChanged += other;
+            decorator.ValueChanged -= other;
+            decorator.ValueChanged -= other;
+
             Assert.Equal(215, decorator.ReadValueAsDouble("Ctrl.Temp", true));
             decorator.WriteValueAsDouble("Ctrl.Gain", 0.1);
             Assert.Equal(new byte[] { 42 }, session.Stub.GetValue("Ctrl.Gain"));

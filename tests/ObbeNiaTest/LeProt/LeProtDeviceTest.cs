@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Ixnemex.Core.Data;
 using ObbeNia;
 using ObbeNia.LeProt;
@@ -21,6 +22,26 @@ namespace ObbeNiaTest.LeProt
             AssertDefinitions(session);
             var softFeatures = device.Information.Split('\0').Single(i => i.StartsWith("20=")).Substring(3);
             Assert.Equal(new[] { featureName }, IxnemexInfoDefs.GetSoftFeatureItems((IxnemexInfoDefs.SoftFeatures)Convert.ToUInt32(softFeatures, 16), false).Select(f => f.Item1));
+
+            var uploads = session.Stub.Uploads;
+            device.Disconnect();
+            device.Connect(CancellationToken.None);
+
+            Assert.Equal(uploads, session.Stub.Uploads);
+            AssertDefinitions(session);
+        }
+
+        [Fact]
+        public void ConnectLoadsAParameterFileThatSaysBcdEncodedFalse()
+        {
+            using var session = new LeProtSession(IxnemexInfoDefs.SoftFeatures.None);
+            var device = session.Device;
+            var file = XDocument.Load(device.DataFileName);
+            foreach (var parameter in file.Descendants("parameters").Elements())
+            {
+                parameter.Add(new XElement("bcdencoded", "false"));
+            }
+            file.Save(device.DataFileName);
 
             var uploads = session.Stub.Uploads;
             device.Disconnect();
