@@ -1166,7 +1166,7 @@ namespace ObbeNia.LeProt
                 {
                     // The result status is not checked, so the listing is taken from whatever
                     // bytes reached the stream. Any exception, including unsupported listing,
-                    // makes the method return null rather than an empty list.
+                    // is reported and makes the method return null rather than an empty list.
                     var result = this.DownloadFileList(devicePath, stream, progress, token);
                     List<string> fileList = new List<string>();
 
@@ -1190,7 +1190,7 @@ namespace ObbeNia.LeProt
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.ToString());
+                    Error.Instance.Report(ex);
                     return null;
                 }
             }
@@ -1286,11 +1286,12 @@ namespace ObbeNia.LeProt
 
         public string CreateSnapshot(string filePath)
         {
+            CsvFile file = null;
             try
             {
                 _log.LogDebug("CreateSnapshot: Creating file {0} .", filePath);
                 FileUtility.EnsureFolderExist(FileUtility.GetFolder(filePath));
-                CsvFile file = new CsvFile(filePath);
+                file = new CsvFile(filePath);
 
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine();
@@ -1330,6 +1331,7 @@ namespace ObbeNia.LeProt
             }
             catch (Exception ex)
             {
+                file?.Close();
                 string error = "Error occured the snapshot could not be created (" + ex.Message + ").";
                 _log.LogError(error);
                 ObbeNia.Error.Instance.Report(error, Environment.StackTrace);

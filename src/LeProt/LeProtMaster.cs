@@ -530,7 +530,7 @@ namespace ObbeNia.LeProt
 							catch (TimeoutException)
 							{
 								retry++;
-								if (retry == transmitRetries)
+								if (retry >= transmitRetries)
 									throw;
 								requestFrame = LaBussProtocol.EncodeLog(address, batchNum == 0 ? LogCommand.First : LogCommand.Range, false);
 							}
@@ -1213,7 +1213,12 @@ namespace ObbeNia.LeProt
 
 			try
 			{
-				var frame = LaBussProtocol.ReadResponse(() => logByteFunc((byte)_transportStream.ReadByte()));
+				var frame = LaBussProtocol.ReadResponse(() =>
+				{
+					// The end of the stream, such as a dropped link, is no reply.
+					var next = _transportStream.ReadByte();
+					return logByteFunc(next >= 0 ? (byte)next : throw new EndOfStreamException());
+				});
 				if (_log.IsEnabled(LogLevel.Trace))
 				{
 					var dump = StringUtilities.FormatBytes(frame, "    ", 16);

@@ -64,12 +64,12 @@ namespace ObbeNia.LeProt
 
         /// <summary>
         /// The group is everything before the last dot, e.g. "A.B.C" gives "A.B". If Id holds no
-        /// dot, LastIndexOf returns -1 and Substring(0, -1) throws ArgumentOutOfRangeException.
+        /// dot, the group name is empty.
         /// </summary>
         public string GroupName()
         {
             var groupIndex = Id.LastIndexOf('.');
-            return Id.Substring(0, groupIndex);
+            return groupIndex < 0 ? string.Empty : Id.Substring(0, groupIndex);
         }
 
         /// <summary>

@@ -81,6 +81,9 @@ namespace ObbeNia.LeProt
                                 // These formats carry the value unscaled, so the factor is 1.
                                 d = EncodeByDataType(1);
                                 break;
+                            case ParameterFormat.FormUTF8:
+                                d = EncodeUTF8Data(Content.ToString());
+                                break;
                             // The factor multiplies the value before it becomes an integer, e.g.
                             // Form100 turns 12.34 into 1234.
                             case ParameterFormat.Form10:
@@ -207,8 +210,7 @@ namespace ObbeNia.LeProt
                         case ParameterFormat.FormDateTimeS:
                             Content = DecodeByDataType(valueBytes, 1);
                             break;
-                        // FormUTF8 is decoded here but has no case in Encode; its bytes go through
-                        // the numeric path there, unless the format is 43.
+                        // FormUTF8 holds zero-padded UTF-8 text, as Encode writes it.
                         case ParameterFormat.FormUTF8:
                             Content = DecodeUTF8Data(valueBytes);
                             break;

@@ -48,9 +48,9 @@ namespace ObbeNia.LeProt
                     {
                         short infokey;
                         // An infoitem without id throws NullReferenceException and stops the loop.
-                        // A repeated id makes Add throw, so later items are lost.
+                        // A repeated id keeps its last value.
                         if (short.TryParse(infoitem.Attribute("id").Value, out infokey))
-                           info.Add(infokey, infoitem.Value);
+                           info[infokey] = infoitem.Value;
                     }
                 }
 
@@ -82,7 +82,7 @@ namespace ObbeNia.LeProt
 
                 // A missing attribute gives null, which never matches, so the file is rejected
                 // without any report.
-                string fingerprint = xmlLoader.Element("ixnemex")?.Attribute("finger-print")?.Value;
+                string fingerprint = xmlLoader.Root.Attribute("finger-print")?.Value;
                 if (string.Compare(FingerPrint.ToString(), fingerprint, StringComparison.InvariantCultureIgnoreCase) != 0)
                 {
                     return null;
