@@ -94,7 +94,9 @@ namespace ObbeNia.XYModem
       catch (Exception e)
       {
         log.LogError(e, "Open: Failed to create or open port");
-        // Cleared so a failed open leaves no half-built stream for Close or the timeout setter.
+        // Closed and cleared so a failed open leaves no half-built stream for Close or the timeout
+        // setter, and the port free.
+        _transportStream?.Close();
         _transportStream = null;
 
         Error.Instance.Report(e);
@@ -134,10 +136,10 @@ namespace ObbeNia.XYModem
     public override void Close(IDevice device)
     {
       log.LogDebug("Close() called.");
-      // The master is closed before the stream it reads from; calling this before a successful
-      // open fails on the null stream.
+      // The master is closed before the stream it reads from; before a successful open there is
+      // no stream to close.
       _master.Close();
-      _transportStream.Close();
+      _transportStream?.Close();
     }
 
     /// <inheritdoc/>

@@ -1001,6 +1001,16 @@ namespace ObbeNia.XYModem
             // Log.
             this.log.LogInformation($"ReceiveFileBegin(folder={folder ?? "null"}, defaultFileName={defaultFileName ?? "null"}) called.");
 
+            // Check not connected: without the device thread the transfer never starts or ends.
+            if (!this.IsConnected)
+            {
+                // Log.
+                this.log.LogError($"ReceiveFileBegin: Disconnected.");
+
+                // Error.
+                throw new CommunicationException("XYModem: Attempt to receive file while disconnected.");
+            }
+
             // Ongoing transfer?
             if (this._state != State.Idle)
             {
@@ -1025,6 +1035,16 @@ namespace ObbeNia.XYModem
         {
             // Log.
             this.log.LogInformation($"ReceiveFilesBegin(folder={folder ?? "null"}) called.");
+
+            // Check not connected: without the device thread the transfer never starts or ends.
+            if (!this.IsConnected)
+            {
+                // Log.
+                this.log.LogError($"ReceiveFilesBegin: Disconnected.");
+
+                // Error.
+                throw new CommunicationException("XYModem: Attempt to receive files while disconnected.");
+            }
 
             // Ongoing transfer?
             if (this._state != State.Idle)
@@ -1491,7 +1511,7 @@ namespace ObbeNia.XYModem
                         // Increment to next block number to receive.
                         this._fileReceiveInfo.CurrentBlockNumber++;
                     }
-                    else if (!startOfFile && fileBlock.BlockNumber == this._fileReceiveInfo.CurrentProtocolBlockNumber - 1)
+                    else if (!startOfFile && fileBlock.BlockNumber == (byte)(this._fileReceiveInfo.CurrentProtocolBlockNumber - 1))
                     {
                         // If transmitter still awaiting acceptance (i.e. we are awaiting file encoding info) then 
                         // Re-transmit ACK to give transmitter a chance to escape retransmissions.
@@ -1974,8 +1994,9 @@ namespace ObbeNia.XYModem
                 foreach (var path in filePathCollection)
                 {
                     // An empty path is stored as a null record. It marks the Y-Modem end of batch
-                    // and is sent as a file info block with an empty name from a MemoryStream.
-                    this.Files.Add(path.Length > 0 ? fileStreamFactory.GetFileRecord(path) : null);
+                    // and is sent as a file info block with an empty name from a MemoryStream. A
+                    // path without a record throws, so it is not sent as that marker.
+                    this.Files.Add(path.Length > 0 ? fileStreamFactory.GetFileRecord(path) ?? throw new CommunicationException($"XYModem: No file {path} to transmit.") : null);
                 }
 
                 // Features can still change during the transfer. CRC is cleared if the receiver
@@ -2269,8 +2290,8 @@ namespace ObbeNia.XYModem
             // Create list of files to transmit - include final empty block string to indicate end-of-batch for X-Modem
             // or YModem transmit. (We are using the FileInfoBlock as a flag to indicate end-of-batch here as well).
             var paths = new List<string>(2);
-            // A null or unreadable path is not rejected here. GetFileRecord then yields a null
-            // record, which is sent as if it were the end-of-batch marker.
+            // A path that cannot be read gives no file record, and FileTransmitInfo below then
+            // throws.
             paths.Add(filePath);
             // Only Y-Modem gets the extra empty path, which produces the trailing empty-name block
             // after the real file.

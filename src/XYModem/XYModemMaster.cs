@@ -426,7 +426,8 @@ namespace ObbeNia.XYModem
 			BlockNumber = 0;
 
 			FileInfo = new FileInformation();
-			FileInfo.FileName = fileName;
+			// No name is an empty name, as in the end-of-batch block.
+			FileInfo.FileName = fileName ?? String.Empty;
 			FileInfo.FileSize = fileSize;
 
 			Data = EncodeFileInfo(features, FileInfo);

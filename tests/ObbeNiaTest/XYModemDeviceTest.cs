@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -120,6 +121,12 @@ namespace ObbeNiaTest
                     Assert.All(file.Data.Skip(3000), b => Assert.Equal(0x1A, b));
                 }
             });
+        }
+
+        [Fact]
+        public void BlockZeroWithoutANameIsAnEmptyName()
+        {
+            Assert.All(new FileBlock(XYModemDevice.YModem, null, null).Data, b => Assert.Equal(0, b));
         }
 
         [Fact]
@@ -264,9 +271,16 @@ namespace ObbeNiaTest
         {
             var device = new XYModemDevice(new XYModemMaster());
             Assert.Throws<CommunicationException>(() => device.TransmitFileBegin("data.bin", XYModemDevice.XModem));
+            Assert.Throws<CommunicationException>(() => device.ReceiveFileBegin(".", "x.bin"));
+            Assert.Throws<CommunicationException>(() => device.ReceiveFilesBegin("."));
+            var communicator = new XYModemCommunicator(new TransportConfigCom(115200, Parity.None, 8, StopBits.One));
+            communicator.Close();
+            Assert.Throws<CommunicationException>(() => communicator.Open(Path.Combine(Path.GetTempPath(), "no-such-port")));
+            communicator.Close();
 
             WithDevice((busy, peer, folder) =>
             {
+                Assert.Throws<CommunicationException>(() => busy.TransmitFileBegin(Path.Combine(folder, "missing.bin"), XYModemDevice.YModem));
                 busy.ReceiveFileBegin(folder, "x.bin");
                 Assert.Throws<CommunicationException>(() => busy.ReceiveFilesBegin(folder));
                 Assert.Throws<CommunicationException>(() => busy.TransmitFileBegin("data.bin", XYModemDevice.XModem));
