@@ -236,16 +236,15 @@ namespace ObbeNia.DanfossFc
                             // last read gave a valid reply.
                             updated = result != null;
 
-                        // A null result decodes to NaN, or to an empty string for text, and leaves
-                        // the cached value as it is.
-                        var dataElement = new DanfossFcValue(info);
-
-                        // Decode data.
-                        dataElement.Decode(result);
-
-                        // If cached value exists already, it should only be updated if the value changed.
+                        // A null result leaves the cached value as it is.
                         if (result != null)
                         {
+                            var dataElement = new DanfossFcValue(info);
+
+                            // Decode data.
+                            dataElement.Decode(result);
+
+                            // If cached value exists already, it should only be updated if the value changed.
                             ValueUpdateStrategy.UpdateValue(dataElement, _cache, OnValueChanged);
                         }
                     }
