@@ -23,12 +23,7 @@ namespace ObbeNiaTest.LeProt
             var softFeatures = device.Information.Split('\0').Single(i => i.StartsWith("20=")).Substring(3);
             Assert.Equal(new[] { featureName }, IxnemexInfoDefs.GetSoftFeatureItems((IxnemexInfoDefs.SoftFeatures)Convert.ToUInt32(softFeatures, 16), false).Select(f => f.Item1));
 
-            var uploads = session.Stub.Uploads;
-            device.Disconnect();
-            device.Connect(CancellationToken.None);
-
-            Assert.Equal(uploads, session.Stub.Uploads);
-            AssertDefinitions(session);
+            AssertReconnectLoadsTheParameterFile(session);
         }
 
         [Fact]
@@ -43,12 +38,7 @@ namespace ObbeNiaTest.LeProt
             }
             file.Save(device.DataFileName);
 
-            var uploads = session.Stub.Uploads;
-            device.Disconnect();
-            device.Connect(CancellationToken.None);
-
-            Assert.Equal(uploads, session.Stub.Uploads);
-            AssertDefinitions(session);
+            AssertReconnectLoadsTheParameterFile(session);
         }
 
         [Fact]
@@ -103,6 +93,16 @@ namespace ObbeNiaTest.LeProt
 
             Assert.Throws<CommunicationException>(() => session.Device.ReadValue("Ctrl.Missing", false));
             Assert.Throws<CommunicationException>(() => session.Communicator.CreateDevice(64));
+        }
+
+        private static void AssertReconnectLoadsTheParameterFile(LeProtSession session)
+        {
+            var uploads = session.Stub.Uploads;
+            session.Device.Disconnect();
+            session.Device.Connect(CancellationToken.None);
+
+            Assert.Equal(uploads, session.Stub.Uploads);
+            AssertDefinitions(session);
         }
 
         private static void AssertDefinitions(LeProtSession session)
