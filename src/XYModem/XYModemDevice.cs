@@ -369,6 +369,9 @@ namespace ObbeNia.XYModem
         // Current state.
         private State _state;
 
+        // Lock that makes a new transfer's info and state one step against the idle clean-up.
+        private readonly object _stateLock = new object();
+
         // Flag being set to indicate that transfer has been cancelled.
         private bool _cancelTransferLocally;
 
@@ -551,18 +554,27 @@ namespace ObbeNia.XYModem
         /// </summary>
         private void HandleState_Idle()
         {
-            // Clean up receive info.
-            if (this._fileReceiveInfo != null)
+            lock (this._stateLock)
             {
-                this._fileReceiveInfo = null;
-                GC.Collect();
-            }
+                // A transfer begun since the state was read keeps its info.
+                if (this._state != State.Idle)
+                {
+                    return;
+                }
 
-            // Clean up transmit info.
-            if (this._fileTransmitInfo != null)
-            {
-                this._fileTransmitInfo = null;
-                GC.Collect();
+                // Clean up receive info.
+                if (this._fileReceiveInfo != null)
+                {
+                    this._fileReceiveInfo = null;
+                    GC.Collect();
+                }
+
+                // Clean up transmit info.
+                if (this._fileTransmitInfo != null)
+                {
+                    this._fileTransmitInfo = null;
+                    GC.Collect();
+                }
             }
 
             // Idle - wait.
@@ -1022,8 +1034,11 @@ namespace ObbeNia.XYModem
             }
 
             // Initiate receiving.
-            this._fileReceiveInfo = new FileReceiveInfo(folder, defaultFileName, XYModemDevice.ReceiveFeatures);
-            this.SetState(State.RxInitiating);
+            lock (this._stateLock)
+            {
+                this._fileReceiveInfo = new FileReceiveInfo(folder, defaultFileName, XYModemDevice.ReceiveFeatures);
+                this.SetState(State.RxInitiating);
+            }
         }
 
         /// <summary>
@@ -1057,8 +1072,11 @@ namespace ObbeNia.XYModem
             }
 
             // Initiate receiving.
-            this._fileReceiveInfo = new FileReceiveInfo(folder, null, XYModemDevice.ReceiveFeatures);
-            this.SetState(State.RxInitiating);
+            lock (this._stateLock)
+            {
+                this._fileReceiveInfo = new FileReceiveInfo(folder, null, XYModemDevice.ReceiveFeatures);
+                this.SetState(State.RxInitiating);
+            }
         }
 
         /// <summary>
@@ -2302,10 +2320,13 @@ namespace ObbeNia.XYModem
             }
 
             // Initialize object with transmit file info.
-            this._fileTransmitInfo = new FileTransmitInfo(paths, features, this.FileStreamFactory);
-            // The device thread picks this state up on its next loop. This method returns before
-            // anything is sent.
-            this.SetState(State.TxInitiating);
+            lock (this._stateLock)
+            {
+                this._fileTransmitInfo = new FileTransmitInfo(paths, features, this.FileStreamFactory);
+                // The device thread picks this state up on its next loop. This method returns before
+                // anything is sent.
+                this.SetState(State.TxInitiating);
+            }
         }
 
         /// <summary>
