@@ -170,15 +170,15 @@ namespace ObbeNia.IO
         /// </summary>
         public static IDisposable ScopedTimeout(this Stream source, int readMs)
         {
-            return new TimeoutScopeDimmer(readMs, source);
+            return new TimeoutScope(readMs, source);
         }
-        sealed class TimeoutScopeDimmer : IDisposable
+        sealed class TimeoutScope : IDisposable
         {
             bool _isDisposed = false;
             readonly Stream _stream;
             readonly int _restoreReadMs;
 
-            public TimeoutScopeDimmer(int readMs, Stream stream)
+            public TimeoutScope(int readMs, Stream stream)
             {
                 _stream = stream;
                 // The old value is captured before it is overwritten. On a stream whose CanTimeout
