@@ -64,8 +64,8 @@ namespace ObbeNia.DeviceDecorator
 		{
 			// Copy the delegate once so a listener removed on another thread cannot null it
 			// between the check and the call.
-			var eOmittVPValueChanged = _innerValueChanged;
-			if (eOmittVPValueChanged != null)
+			var listeners = _innerValueChanged;
+			if (listeners != null)
 			{
 				if (e is ValueChangedEventArgs valueChanged)
 				{
@@ -75,10 +75,10 @@ namespace ObbeNia.DeviceDecorator
 						// reaches listeners without touching the inner device's event args.
 						Value value = new Value(valueChanged.ChangedValue.Information, valueChanged.ChangedValue.Content);
 						RunActions(_postReadActions, new Dictionary<string, Value>() { [value.Information.Id] = value });
-						eOmittVPValueChanged(sender, new ValueChangedEventArgs(value));
+						listeners(sender, new ValueChangedEventArgs(value));
 					}
 					else
-						eOmittVPValueChanged(sender, e);
+						listeners(sender, e);
 				}
 				else if (e is TimeChangedEventArgs timeChanged)
 				{
@@ -86,10 +86,10 @@ namespace ObbeNia.DeviceDecorator
 					{
 						Value value = new Value(timeChanged.ChangedValue.Information, timeChanged.ChangedValue.Content);
 						RunActions(_postReadActions, new Dictionary<string, Value>() { [value.Information.Id] = value });
-						eOmittVPValueChanged(sender, new TimeChangedEventArgs(value));
+						listeners(sender, new TimeChangedEventArgs(value));
 					}
 					else
-						eOmittVPValueChanged(sender, e);
+						listeners(sender, e);
 				}
 			}
 		}
