@@ -118,10 +118,10 @@ namespace ObbeNia.DeviceDecorator
 			RunActions(_preWriteActions, values.ToDictionary(v => v.Information.Id));
 
 			//Write the none nullvalues instead
-			var nullValuesHandled = values.Where(v => v.Content != null).ToArray();
+			var valuesWithContent = values.Where(v => v.Content != null).ToArray();
 			// Values whose Content is null are not passed to the device, yet post-write hooks
 			// still run for them.
-			base.WriteValues(nullValuesHandled, progress);
+			base.WriteValues(valuesWithContent, progress);
 			
 			RunActions(_postWriteActions, values.Select(v => v.Information));
 		}
