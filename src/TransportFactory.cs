@@ -44,11 +44,11 @@ namespace ObbeNia
         // the TCP case and never reaches custom providers.
         case TransportConfigCom serialConfig:
 
-          port = new SerialStream((TransportConfigCom)transportConfig);
+          port = new SerialStream(serialConfig);
           break;
 
         case TransportConfigTcp tcpIpConfig:
-          port = new TcpIpStream((TransportConfigTcp)transportConfig);
+          port = new TcpIpStream(tcpIpConfig);
           break;
         default:
           // Providers are tried in registration order; the first non-null stream is used,
