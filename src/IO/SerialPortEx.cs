@@ -89,7 +89,7 @@ namespace ObbeNia.IO
         {
         }
         public SerialPortEx(TransportConfigCom transportConfigCom)
-            : base(transportConfigCom.Port, transportConfigCom.BaudRateAsInt, transportConfigCom.Parity, (int)transportConfigCom.DataBits, transportConfigCom.StopBits)
+            : base(transportConfigCom.Port, transportConfigCom.BaudRateAsInt, transportConfigCom.Parity, transportConfigCom.DataBits, transportConfigCom.StopBits)
         {
         }
 

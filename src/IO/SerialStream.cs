@@ -16,7 +16,7 @@ namespace ObbeNia.IO
 
         public SerialStream(TransportConfigCom transportConfig)
         {
-            _comPort = new SerialPortEx(transportConfig.Port, transportConfig.BaudRateAsInt, transportConfig.Parity, (int)transportConfig.DataBits, transportConfig.StopBits);
+            _comPort = new SerialPortEx(transportConfig.Port, transportConfig.BaudRateAsInt, transportConfig.Parity, transportConfig.DataBits, transportConfig.StopBits);
             _comPort.DataReceived += PortDataReceived;
         }
         public override int ReadTimeout { get => _comPort.ReadTimeout; set => _comPort.ReadTimeout = value; }
