@@ -138,8 +138,7 @@ namespace ObbeNia.IO
 		{
 			try
 			{
-				var readBytes = _tcpClient.GetStream().Read(buffer, offset, count);
-				return readBytes;
+				return _tcpClient.GetStream().Read(buffer, offset, count);
 			}
 			catch (Exception ex)
 			{
