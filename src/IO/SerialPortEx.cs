@@ -221,10 +221,10 @@ namespace ObbeNia.IO
         void SetCommStateNative(SafeFileHandle handle, ref Dcb dcb)
         {
             int errors = 0;
-            var structure = default(Comstat);
+            var comstat = default(Comstat);
             for (var index = 0; index < CommStateRetries; index++)
             {
-                if (!ClearCommError(handle, ref errors, ref structure))
+                if (!ClearCommError(handle, ref errors, ref comstat))
                 {
                     WinIOError();
                 }
@@ -255,16 +255,16 @@ namespace ObbeNia.IO
             const int FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
             const int FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
             const int FORMAT_MESSAGE_ARGUMENT_ARRAY = 0x00002000;
-            var str = "Unknown error";
+            var message = "Unknown error";
             // The buffer holds up to 512 characters. If the message cannot be formatted, the text
             // stays "Unknown error".
             var lpBuffer = new StringBuilder(0x200);
             if (FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS | FORMAT_MESSAGE_ARGUMENT_ARRAY,
                    new HandleRef(null, IntPtr.Zero), errorCode, 0, lpBuffer, lpBuffer.Capacity, IntPtr.Zero) != 0)
             {
-                str = lpBuffer.ToString();
+                message = lpBuffer.ToString();
             }
-            return str;
+            return message;
         }
 
         void PortDataReceived(object sender, SerialDataReceivedEventArgs sde)
