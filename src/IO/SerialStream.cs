@@ -42,11 +42,11 @@ namespace ObbeNia.IO
             {
                 if (_comPort.IsOpen)
                 {
-                    var byteToRead = _comPort.BytesToRead;
-                    if (byteToRead > 0)
+                    var bytesToRead = _comPort.BytesToRead;
+                    if (bytesToRead > 0)
                     {
-                        var buffer = new byte[byteToRead];
-                        _comPort.Read(buffer, 0, byteToRead);
+                        var buffer = new byte[bytesToRead];
+                        _comPort.Read(buffer, 0, bytesToRead);
                     }
                 }
             }
