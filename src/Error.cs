@@ -26,7 +26,7 @@ namespace ObbeNia
         /// This is a number of lines, not bytes. Reading stops after 2000 old lines, and the new
         /// entry is put in front of them.
         /// </summary>
-        private const int LogFileSize = 2000;
+        private const int MaxLogFileLines = 2000;
 
         public string LogFileName { get { return Path.Combine(Folder.WorkFolder, "ObbeNia.txt"); } }
 
@@ -122,7 +122,7 @@ namespace ObbeNia
 
                 if (File.Exists(LogFileName))
                 {
-                    // Keep a maximum of LogFileSize error lines in the log file
+                    // Keep a maximum of MaxLogFileLines error lines in the log file
                     StringBuilder errorData = new StringBuilder();
 
                     errorData.Append(message);
@@ -134,7 +134,7 @@ namespace ObbeNia
                     // trims the oldest entries.
                     using (StreamReader sr = File.OpenText(LogFileName))
                     {
-                        for (int i = 0; i < LogFileSize; i++)
+                        for (int i = 0; i < MaxLogFileLines; i++)
                         {
                             string content = sr.ReadLine();
                             if (content == null)
