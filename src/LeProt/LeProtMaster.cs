@@ -360,11 +360,11 @@ namespace ObbeNia.LeProt
 			return task;
 		}
 
-		internal Task<LeProtResult> DownloadAsync(byte address, string fileName, int fileChuckSize, Stream stream, IProgress<int> progress, DownloadMode downloadMode, CancellationToken token)
+		internal Task<LeProtResult> DownloadAsync(byte address, string fileName, int fileChunkSize, Stream stream, IProgress<int> progress, DownloadMode downloadMode, CancellationToken token)
         {
 			var task = new Task<LeProtResult>(() =>
 			{
-				return Download(address, fileName, fileChuckSize, stream, progress, downloadMode, token);
+				return Download(address, fileName, fileChunkSize, stream, progress, downloadMode, token);
 			});
 			ScheduleTask(task);
 			return task;
