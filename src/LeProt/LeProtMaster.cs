@@ -489,7 +489,7 @@ namespace ObbeNia.LeProt
 					// Only a 19-byte config reply ends this loop. If the deserialized spec
 					// differs, the loop waits 100 ms and leaves anyway; any other length repeats
 					// the write and read.
-					if (configResponse.Length == 19)
+					if (configResponse.Length == GenericLogSpec.Length)
 					{
 						done = true;
 						var log = GenericLogSpec.Deserialize(configResponse, 0);
@@ -1178,7 +1178,7 @@ namespace ObbeNia.LeProt
 		{
 			try
 			{
-				_transportStream.Write(request.ToArray(), 0, request.Length);
+				_transportStream.Write(request, 0, request.Length);
 				if (_log.IsEnabled(LogLevel.Information))
 				{
 					_log.LogDebug("Send: {0} bytes written to serial port.", request.Length);
