@@ -396,23 +396,23 @@ namespace ObbeNia.LeProt
                 {
                     if (!token.IsCancellationRequested)
                     {
-                        var test = false;
+                        var complete = false;
                         if (SupportsUpload2)
                         {
                             _log.LogDebug("Connect: Getting parameter defs from device (upload2).");
-                            (test, parameters) = GetParametersViaUpload2(progress, token);
+                            (complete, parameters) = GetParametersViaUpload2(progress, token);
                         }
                         else
                         {
                             _log.LogDebug("Connect: Getting parameter defs from device (upload1).");
                             parameters = GetParametersViaUpload1(progress, token);
-                            test = true;
+                            complete = true;
                         }
 
                         // Upload1 always counts as complete. For Upload2 the device's own success
                         // flag decides, so a partial parameter list is used for this session but
                         // never saved.
-                        if (!token.IsCancellationRequested && test)
+                        if (!token.IsCancellationRequested && complete)
                         {
                             _log.LogDebug("Connect: Saving parameter defs in " + DataFileName + " .");
                             try
@@ -510,12 +510,12 @@ namespace ObbeNia.LeProt
                                     {
                                         if (stream.Length > 0)
                                         {
-                                            var test = Encoding.ASCII.GetString(stream.ToArray());
+                                            var json = Encoding.ASCII.GetString(stream.ToArray());
 
                                             try
                                             {
-                                                var obj = JObject.Parse(test);
-                                                ProductInformation = obj.ToObject<Ixnemex.Device.ProductInformation>();
+                                                var jsonObject = JObject.Parse(json);
+                                                ProductInformation = jsonObject.ToObject<Ixnemex.Device.ProductInformation>();
                                             }
                                             catch (Exception ex)
                                             {
@@ -621,13 +621,13 @@ namespace ObbeNia.LeProt
             _log.LogDebug("ReadValues called.");
             // Create list of parameters to read:
             List<ValueInfo> parameters = new List<ValueInfo>();
-            var T_valueInfos = valueInfos as IList<ValueInfo> ?? valueInfos.ToList();
+            var valueInfoList = valueInfos as IList<ValueInfo> ?? valueInfos.ToList();
             if (IsCaching && !forceRead)
             {
                 // In caching mode only values missing from the cache are read, while forceRead
                 // rereads everything. Null entries are logged here and are later dropped by
                 // SplitToReadRequests.
-                foreach (var valueInfo in T_valueInfos.Where(valueInfo => !_cache.Exists(valueInfo)))
+                foreach (var valueInfo in valueInfoList.Where(valueInfo => !_cache.Exists(valueInfo)))
                 {
                     if (valueInfo == null)
                     {
@@ -642,7 +642,7 @@ namespace ObbeNia.LeProt
             }
             else
             {
-                parameters.AddRange(T_valueInfos);
+                parameters.AddRange(valueInfoList);
             }
 
             var requests = SplitToReadRequests(parameters.ToArray());
@@ -671,7 +671,7 @@ namespace ObbeNia.LeProt
                 }
             }
 
-            return _cache.Get(T_valueInfos);
+            return _cache.Get(valueInfoList);
         }
 
         /// <summary>
@@ -1039,7 +1039,7 @@ namespace ObbeNia.LeProt
                 throw new ArgumentNullException(nameof(stream));
 
             int initialIntervalCaching = CachingIntervalMs;
-            int intialIntervalKeepAlive= KeepAliveIntervalMs;
+            int initialIntervalKeepAlive= KeepAliveIntervalMs;
 
             try
             {
@@ -1076,9 +1076,9 @@ namespace ObbeNia.LeProt
                     CachingIntervalMs = initialIntervalCaching;
                 }
 
-                if (intialIntervalKeepAlive > 0)
+                if (initialIntervalKeepAlive > 0)
                 {
-                    KeepAliveIntervalMs = intialIntervalKeepAlive;
+                    KeepAliveIntervalMs = initialIntervalKeepAlive;
                 }
             }
         }
@@ -1672,7 +1672,7 @@ namespace ObbeNia.LeProt
 
             var size = LeProtParameterInfo.ValueSize(type, upload1.Size);
 
-            (double minimum, double maximum, double? defaultvalue) = EnterpretMinMax(upload1.Min, upload1.Max, (int?)upload1.Default, type);
+            (double minimum, double maximum, double? defaultvalue) = InterpretMinMax(upload1.Min, upload1.Max, (int?)upload1.Default, type);
 
             var name = $"{upload1.TName}.{upload1.PName}";
 
@@ -1695,14 +1695,14 @@ namespace ObbeNia.LeProt
             var type = (ParameterType)upload2.Type;
             // Upload2 carries no default or scale, and the value size is derived from Max.
             var size = LeProtParameterInfo.ValueSize(type, upload2.Max);
-            (double minimum, double maximum, double? defaultvalue) = EnterpretMinMax(upload2.Min, upload2.Max, null, type);
+            (double minimum, double maximum, double? defaultvalue) = InterpretMinMax(upload2.Min, upload2.Max, null, type);
             var name = $"{groupName}.{BytesToString(upload2.Name)}";
             var flags = DecodeFlags(upload2.Flags, out var accessLevelRead, out var accessLevelWrite);
 
             return new LeProtParameterInfo(name, index, type, upload2.Format, size, flags, accessLevelRead, accessLevelWrite, minimum, maximum, defaultvalue, null, false);
         }
 
-        private static (double, double, double?) EnterpretMinMax(int uplMin, int uplMax, int? uplDefault, ParameterType type)
+        private static (double, double, double?) InterpretMinMax(int uplMin, int uplMax, int? uplDefault, ParameterType type)
         {
             double minValue = 0;
             double maxValue = 0;
