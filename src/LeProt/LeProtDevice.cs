@@ -667,7 +667,7 @@ namespace ObbeNia.LeProt
                 {
                     // Progress is reported after each group as i / count, so it never reaches 100.
                     // For four groups it reports 0, 25, 50 and 75.
-                    progress.Report((int)(i * (100.0 / (double)requests.Count)));
+                    progress.Report((int)(i * (100.0 / requests.Count)));
                 }
             }
 
@@ -695,7 +695,7 @@ namespace ObbeNia.LeProt
 
                 if (progress != null)
                 {
-                    progress.Report((int)(i * (100.0 / (double)values.Length)));
+                    progress.Report((int)(i * (100.0 / values.Length)));
                 }
             }
         }
@@ -968,8 +968,7 @@ namespace ObbeNia.LeProt
             {
                 CachingIntervalMs = 0;
 
-                var x = _leProtMaster.UploadFileAsync((byte)Address, fileName, NumberFileTransferOfBytes, stream, progress);
-                return x.GetAwaiter().GetResult();
+                return _leProtMaster.UploadFileAsync((byte)Address, fileName, NumberFileTransferOfBytes, stream, progress).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -1136,8 +1135,7 @@ namespace ObbeNia.LeProt
             try
             {
                 CachingIntervalMs = 0;
-                var x = _leProtMaster.DownloadFileInfoAsync((byte)Address, fileName);
-                return x.GetAwaiter().GetResult();
+                return _leProtMaster.DownloadFileInfoAsync((byte)Address, fileName).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -1292,9 +1290,6 @@ namespace ObbeNia.LeProt
                 _log.LogDebug("CreateSnapshot: Creating file {0} .", filePath);
                 FileUtility.EnsureFolderExist(FileUtility.GetFolder(filePath));
                 file = new CsvFile(filePath);
-
-                StringBuilder sb = new StringBuilder();
-                sb.AppendLine();
 
                 file.Open(null, new string[]{
                             "Time Stamp",
@@ -1576,9 +1571,9 @@ namespace ObbeNia.LeProt
         {
             var parameters = new List<LeProtParameterInfo>();
 
-            var r = this._leProtMaster.GetUploadsAsync((byte)Address, token, progress, this.TransmitRetries).GetAwaiter();
+            var uploads = this._leProtMaster.GetUploadsAsync((byte)Address, token, progress, this.TransmitRetries).GetAwaiter().GetResult();
 
-            foreach (Upload1 upload in r.GetResult())
+            foreach (Upload1 upload in uploads)
             {
                 // Entries with no parameters in their task are skipped. With
                 // AllowParameterDouplets a duplicate is only written to the console and is still
@@ -1666,13 +1661,13 @@ namespace ObbeNia.LeProt
 
             var format = isEnumeration ? upload1.Format : (byte)0;
 
-            var scale = !isEnumeration ? ((upload1.Scale > 0) ? (uint)upload1.Scale : 1) : (uint?)null;
+            var scale = !isEnumeration ? ((upload1.Scale > 0) ? upload1.Scale : 1) : (uint?)null;
 
             var type = (ParameterType)upload1.Type;
 
             var size = LeProtParameterInfo.ValueSize(type, upload1.Size);
 
-            (double minimum, double maximum, double? defaultvalue) = InterpretMinMax(upload1.Min, upload1.Max, (int?)upload1.Default, type);
+            (double minimum, double maximum, double? defaultvalue) = InterpretMinMax(upload1.Min, upload1.Max, upload1.Default, type);
 
             var name = $"{upload1.TName}.{upload1.PName}";
 
@@ -1715,15 +1710,13 @@ namespace ObbeNia.LeProt
                     // 4294967295. Non-number types always get 0, 0 and no default.
                     minValue = (uint)uplMin;
                     maxValue = (uint)uplMax;
-                    var tmp = uplDefault.HasValue ? (uint?)uplDefault.Value : null;
-                    defaultValue = tmp.HasValue ? (double?)tmp.Value : null;
+                    defaultValue = (uint?)uplDefault;
                 }
                 else
                 {
                     minValue = uplMin;
                     maxValue = uplMax;
-                    var tmp = uplDefault.HasValue ? (int?)uplDefault.Value : null;
-                    defaultValue = tmp.HasValue ? (double?)tmp.Value : null;
+                    defaultValue = uplDefault;
                 }
             }
 
