@@ -192,7 +192,7 @@ namespace ObbeNia.LeProt
                         // With it, the length comes from the soft features, so this value depends
                         // on ParseInformation having run.
                         return IxnemexInfoDefs.ExtendedLengthFullSupport(_softFeatures) ?
-                            IxnemexInfoDefs.ExtendedLengthSupported(_softFeatures) : 241;
+                            IxnemexInfoDefs.ExtendedLengthSupported(_softFeatures) : FumoProtocol.FumogramDataBytes;
                 }
             }
         }
@@ -231,7 +231,7 @@ namespace ObbeNia.LeProt
                     // default frame of 241 bytes gives 237, the small buffer gives 70 - 4 = 66,
                     // and extended length adds the extra length reported by the soft features to
                     // 241 before subtracting.
-                    case LeProtCompatibilityMode.LeProtExtLength: return IxnemexInfoDefs.ExtendedLengthSupported(_softFeatures) + 241 - 4;
+                    case LeProtCompatibilityMode.LeProtExtLength: return IxnemexInfoDefs.ExtendedLengthSupported(_softFeatures) + FumoProtocol.FumogramDataBytes - 4;
                     case LeProtCompatibilityMode.Custom: return _leProtMaster.CustomFumoLength - 4;
                     default: return NumberDataOfBytes - 4;
                 }
@@ -1616,7 +1616,7 @@ namespace ObbeNia.LeProt
                 // A type 14 entry starts a new group: the group number counts up from -1, so the
                 // first group is 0, and the parameter counter restarts. Entries before the first
                 // group name are dropped.
-                if (upload.Type == 14) // Group name.
+                if (upload.Type == (byte)ParameterType.Group) // Group name.
                 {
                     groupName = BytesToString(upload.Name);
                     index.Parameter = 0;
