@@ -1048,12 +1048,12 @@ namespace ObbeNia.LeProt
                 KeepAliveIntervalMs = 0;
 
                 ushort fragmentSize = (ushort)NumberFileTransferOfBytes;
-                // bytesPerFile is really a count of fragments, so the limit passed on is rounded
+                // fragmentsPerPart counts whole fragments, so the limit passed on is rounded
                 // down to whole fragments. With maxStreamSize 60000 and 237-byte fragments this
                 // gives 253 fragments, or 59961 bytes.
-                int bytesPerFile = Math.Abs(maxStreamSize / fragmentSize);
+                int fragmentsPerPart = Math.Abs(maxStreamSize / fragmentSize);
                 var result = _leProtMaster
-                    .DownloadFileStreamAsync((byte)Address, fileName, stream, progress, token, fragmentSize, bytesPerFile * fragmentSize)
+                    .DownloadFileStreamAsync((byte)Address, fileName, stream, progress, token, fragmentSize, fragmentsPerPart * fragmentSize)
                     .GetAwaiter().GetResult();
 
                 if (result.Status == LeProtResultStatus.Failed && result.Exception != null)
@@ -1303,8 +1303,8 @@ namespace ObbeNia.LeProt
 
                 foreach (var info in Parameters.Values)
                 {
-                    var currentInfo = this.ReadValue(info, false);
-                    var val = currentInfo as LeProtParameterValue;
+                    var currentValue = this.ReadValue(info, false);
+                    var val = currentValue as LeProtParameterValue;
                     if (val != null)
                     {
                         file.AppendLine(
