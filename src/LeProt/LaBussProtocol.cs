@@ -127,10 +127,9 @@ namespace ObbeNia.LeProt
         private static int TelegramLength(byte[] header)
         {
             int dataLength = ((header[DataInfo1Index] & 0x0F) << 8) + header[DataLengthIndex];
-            var telegramLength = (dataLength == 0)
-                ? 5
+            return (dataLength == 0)
+                ? HeaderLength
                 : dataLength + HeaderLength + 2;
-            return telegramLength;
         }
 
         /// <summary>
@@ -335,7 +334,7 @@ namespace ObbeNia.LeProt
         {
             // Seven bytes is the least a fumogram header needs; shorter data is rejected before
             // anything is encoded.
-            if (data == null || data.Length < 7) //7 --> Fumo header length
+            if (data == null || data.Length < FumoProtocol.HeaderLength)
             {
                 _log.LogWarning("Invalid fumogram data.");
                 throw new CommunicationException("Invalid fumogram data.");
@@ -369,7 +368,7 @@ namespace ObbeNia.LeProt
             // An ack must have data info 1, data info 2 and length all zero. Index 0, the address,
             // is not checked, and a response shorter than four bytes throws
             // IndexOutOfRangeException.
-            if (response[1] != 0 || response[2] != 0 || response[3] != 0)
+            if (response[DataInfo1Index] != 0 || response[DataInfo2Index] != 0 || response[DataLengthIndex] != 0)
             {
                 _log.LogWarning("DecodeAck: Unable to decode Ack - Invalid response data.");
                 throw new CommunicationException("Unable to decode Ack - Invalid response data.");
@@ -509,7 +508,7 @@ namespace ObbeNia.LeProt
         {
             var data = DecodeAnswer(response);
             // At least 89 bytes are required before a file info record is deserialized.
-            if (data.Length >= 89)
+            if (data.Length >= FileXferFileInfo.Length)
             {
                 return FileXferFileInfo.Deserialize(data, 0);
             }
@@ -528,7 +527,7 @@ namespace ObbeNia.LeProt
         /// <returns></returns>
         public static byte[] DecodeAnswer(byte[] response, LaBussTelegram expectedTelegramType = LaBussTelegram.Call)
         {
-            if (response == null || response.Length < 5)
+            if (response == null || response.Length < HeaderLength)
             {
                 _log.LogWarning("Unable to decode LaBuss telegram - empty response.");
                 throw new CommunicationException("Unable to decode LaBuss telegram - empty response.");
@@ -537,21 +536,21 @@ namespace ObbeNia.LeProt
             // The default value, call, turns the type check off.
             if (expectedTelegramType != LaBussTelegram.Call)
             {
-                var actualTelegramType = (byte) ((response[1] >> 4) & 0x0F);
+                var actualTelegramType = (byte) ((response[DataInfo1Index] >> 4) & 0x0F);
 
                 if (actualTelegramType != (byte) expectedTelegramType)
                     throw new CommunicationException("Unexpected answer");
             }
 
-            int dataLength = ((response[1] & 0x0F) << 8) + response[3];
+            int dataLength = ((response[DataInfo1Index] & 0x0F) << 8) + response[DataLengthIndex];
             byte[] data = new byte[dataLength];
             if (dataLength > 0)
             {
                 // The CRC16 is read from the last two bytes of the array, so a response with
                 // trailing extra bytes fails the check.
-                if (response.Length >= (5 + dataLength))
+                if (response.Length >= (HeaderLength + dataLength))
                 {
-                    Array.Copy(response, 5, data, 0, dataLength);
+                    Array.Copy(response, DataIndex, data, 0, dataLength);
                     UInt16 crc = CalculateCrc16(data);
                     if ((crc & 0xFF) != response[response.Length - 2] ||
                         ((crc >> 8) & 0xFF) != response[response.Length - 1])
@@ -564,7 +563,7 @@ namespace ObbeNia.LeProt
                 {
                     // A truncated response produces an empty result and a warning, not an
                     // exception.
-                    _log.LogWarning($"Datalength is {dataLength}, but response length only {response.Length - 5}");
+                    _log.LogWarning($"Datalength is {dataLength}, but response length only {response.Length - HeaderLength}");
                     data = new byte[0];
                 }
             }
