@@ -394,12 +394,12 @@ namespace ObbeNia.LeProt
         /// a little-endian CRC16. Only the low 8 bits of the offset are sent, and lengths above
         /// 4095 lose their upper bits.
         /// </summary>
-        private static byte[] EncodeTxd(byte nodal, LaBussTelegram laBussTelegram, UInt16 offset, byte[] data,
+        private static byte[] EncodeTxd(byte address, LaBussTelegram laBussTelegram, UInt16 offset, byte[] data,
             bool syncronize = true)
         {
             var response = new List<byte>
             {
-                (byte) ((nodal & 0x3F) | Transmit),
+                (byte) ((address & 0x3F) | Transmit),
                 (byte) (((byte) laBussTelegram << 4) | (byte) (((data != null ? data.Length : 0) >> 8) & 0x0F)),
                 (byte) (offset & 0xFF),
                 (byte) (((data != null ? data.Length : 0)) & 0xFF),
@@ -433,12 +433,12 @@ namespace ObbeNia.LeProt
         /// shifted right by 8 is always zero, so the length nibble is always 0 and only lengths up
         /// to 255 can be asked for.
         /// </summary>
-        private static byte[] EncodeRxd(byte nodal, LaBussTelegram laBussTelegram, UInt16 offset, byte dataLength,
+        private static byte[] EncodeRxd(byte address, LaBussTelegram laBussTelegram, UInt16 offset, byte dataLength,
             bool syncronize = true)
         {
             var response = new List<byte>
             {
-                (byte) (nodal & 0x3F),
+                (byte) (address & 0x3F),
                 (byte) (((byte) laBussTelegram << 4) | (byte) ((dataLength >> 8) & 0x0F)),
                 (byte) (offset & 0xFF),
                 (dataLength)
