@@ -109,7 +109,7 @@ namespace ObbeNia.LeProt
             var uploads = new Upload2[count];
             for (int i = 0; i < count; ++i)
             {
-                uploads[i] = Upload2.Deserialize(response, i * 26 + HeaderLength);
+                uploads[i] = Upload2.Deserialize(response, i * Upload2.Length + HeaderLength);
             }
 
             return uploads;

@@ -53,7 +53,7 @@ namespace ObbeNia.LeProt
 
         internal byte[] Serialize()
         {
-            byte[] data = new byte[7];
+            byte[] data = new byte[Length];
             using (var writer = new System.IO.BinaryWriter(new System.IO.MemoryStream(data, true)))
             {
                 writer.Write(FumoLength);
@@ -116,9 +116,9 @@ namespace ObbeNia.LeProt
         /// </summary>
         public byte[] DecodeGetRaw(byte[] response)
         {
-            byte[] indexesLengthByte = new byte[response.Length - 7];
-            Array.Copy(response, 7, indexesLengthByte, 0, indexesLengthByte.Length);
-            return indexesLengthByte;
+            byte[] data = new byte[response.Length - HeaderLength];
+            Array.Copy(response, HeaderLength, data, 0, data.Length);
+            return data;
         }
     }
 }

@@ -51,8 +51,8 @@ namespace ObbeNia.LeProt
         public byte[] EncodeUpload2Response(byte transportNumber, Upload2[] uploads)
         {
             List<byte> bytes = new List<byte>();
-            bytes.Add((byte)7);
-            bytes.Add((byte)FumogramUpload2);
+            bytes.Add(7);
+            bytes.Add(FumogramUpload2);
             bytes.Add(0);
             bytes.Add((byte)uploads.Length);
             bytes.Add(0);
