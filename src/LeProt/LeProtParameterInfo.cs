@@ -216,8 +216,7 @@ namespace ObbeNia.LeProt
         /// </summary>
         public override object ParseContent(string stringValue)
         {
-            var dataType = DataType;
-            switch (dataType)
+            switch (DataType)
             {
 
                 case ParameterType.UChar:
@@ -255,10 +254,10 @@ namespace ObbeNia.LeProt
                                     {
                                         switch (stringValue[i])
                                         {
-                                            case (char)'0':
+                                            case '0':
                                                 result *= 2;
                                                 break;
-                                            case (char)'1':
+                                            case '1':
                                                 result = (result * 2) + 1;
                                                 break;
                                             default:
@@ -518,8 +517,8 @@ namespace ObbeNia.LeProt
 
                     var otherValue = Convert.ToDouble(other);
 
-                    var intVal = (ParameterFormat) Format;
-                    switch (intVal)
+                    var format = (ParameterFormat) Format;
+                    switch (format)
                     {
                         case ParameterFormat.Form1:
                             return EqualsWithDecimals(thisValue, otherValue, 0);
@@ -569,8 +568,7 @@ namespace ObbeNia.LeProt
                         ret = content.ToString();
                     else
                     {
-                        // 0x64 is the same bound as DefaultTogglesIndex.
-                        if (Format < 0x64)
+                        if (Format < DefaultTogglesIndex)
                         {
                             var format = (ParameterFormat)Format;
                             switch (format)
@@ -877,7 +875,7 @@ namespace ObbeNia.LeProt
             {
                 var val = (sbyte)content;
 
-                return (ulong)(val >= 0 ? (byte)val : (byte)val);
+                return (byte)val;
             }
 
             if (content is ushort)
@@ -891,7 +889,7 @@ namespace ObbeNia.LeProt
             {
                 var val = (short)content;
 
-                return (ulong)(val >= 0 ? (ushort)val : (ushort)val);
+                return (ushort)val;
             }
 
             if (content is uint)
@@ -905,7 +903,7 @@ namespace ObbeNia.LeProt
             {
                 var val = (int)content;
 
-                return (ulong)(val >= 0 ? (uint)val : (uint)val);
+                return (uint)val;
             }
 
             if (content is ulong)
@@ -919,7 +917,7 @@ namespace ObbeNia.LeProt
             {
                 var val = (long)content;
 
-                return (ulong)(val >= 0 ? (ulong)val : (ulong)val);
+                return (ulong)val;
             }
 
             return null;
