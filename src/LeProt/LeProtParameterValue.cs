@@ -39,7 +39,7 @@ namespace ObbeNia.LeProt
                     {
                         // Format 43 selects the zero-padded UTF-8 path; any other string format
                         // goes through StringToBytes.
-                        if (Parameter.Format == 43)
+                        if (Parameter.Format == (byte)ParameterFormat.FormUTF8)
                             return EncodeUTF8Data(Content.ToString());
                         else
                             return StringToBytes(Content.ToString());
@@ -48,7 +48,7 @@ namespace ObbeNia.LeProt
                     {
                         d = StringToArray(Content.ToString());
                     }
-                    else if (Parameter.Format < 100 && Enum.IsDefined(typeof(ParameterFormat), Parameter.Format))
+                    else if (Parameter.Format < LeProtParameterInfo.DefaultTogglesIndex && Enum.IsDefined(typeof(ParameterFormat), Parameter.Format))
                     {
                         switch ((ParameterFormat)Parameter.Format)
                         {
@@ -178,7 +178,7 @@ namespace ObbeNia.LeProt
                 {
                     Content = ArrayToString(valueBytes);
                 }
-                else if (Parameter.Format < 100 && Enum.IsDefined(typeof(ParameterFormat), Parameter.Format))
+                else if (Parameter.Format < LeProtParameterInfo.DefaultTogglesIndex && Enum.IsDefined(typeof(ParameterFormat), Parameter.Format))
                 {
                     switch ((ParameterFormat)Parameter.Format)
                     {
@@ -484,8 +484,7 @@ namespace ObbeNia.LeProt
                     throw new CommunicationException("Unsupported parameter type.");
             }
 
-            value = Parameter.ScaleValueIfNeeded(value, factor).Value;
-            return value;
+            return Parameter.ScaleValueIfNeeded(value, factor).Value;
         }
 
         private string ArrayToString(byte[] data)
