@@ -18,15 +18,15 @@ namespace ObbeNia.LeProt
         {
             // With zero termination one byte is reserved for the NUL; for example, length 8 takes
             // at most 7 characters and pads with at least one zero.
-            int length2 = Math.Min(value.Length, zeroTerminated ? length - 1 : length);
+            int charCount = Math.Min(value.Length, zeroTerminated ? length - 1 : length);
 
             // Each char is cast to a byte, so only characters below 256 survive intact; higher
             // code points are truncated.
-            foreach (byte b in value.Take(length2).Select(c => (byte)c))
+            foreach (byte b in value.Take(charCount).Select(c => (byte)c))
             {
                 yield return b;
             }
-            foreach (byte b in Enumerable.Repeat<byte>(0, length - length2))
+            foreach (byte b in Enumerable.Repeat<byte>(0, length - charCount))
             {
                 yield return b;
             }

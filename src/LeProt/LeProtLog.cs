@@ -128,10 +128,10 @@ namespace ObbeNia.LeProt
                 _callbackCount++;
                 // Schedules against the fixed start tick rather than the last run, so slow
                 // callbacks do not drift the grid; a late row fires immediately.
-                int num2 = (int)Math.Max(0, _startTick + (long)_callbackCount * _intervalMs - CurrentTicksMs);
+                int delayMs = (int)Math.Max(0, _startTick + (long)_callbackCount * _intervalMs - CurrentTicksMs);
                 // If the timer is disposed by Stop during a callback, this throws and is reported
                 // by the outer catch.
-                _logTimer.Change(num2, Timeout.Infinite);
+                _logTimer.Change(delayMs, Timeout.Infinite);
             }
             catch (Exception ex)
             {
