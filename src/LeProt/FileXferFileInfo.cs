@@ -9,7 +9,7 @@ namespace ObbeNia.LeProt
     /// </summary>
     public struct FileXferFileInfo
     {
-        public const int Length = sizeof(UInt32) + 81 + sizeof(UInt32);
+        public const int Length = sizeof(UInt32) + FileNameLength + sizeof(UInt32);
 
         public const int FileNameLength = 81;
 
