@@ -45,68 +45,68 @@ namespace ObbeNia.LeProt
         /// </summary>
         static ParameterToggles()
         {
-            AddToggleValue(ParameterToggle.ToggleOn, (double)0, "Off");
-            AddToggleValue(ParameterToggle.ToggleOn, (double)1, "On");
-            AddToggleValue(ParameterToggle.ToggleRun, (double)0, "Stop");
-            AddToggleValue(ParameterToggle.ToggleRun, (double)1, "Start");
-            AddToggleValue(ParameterToggle.ToggleSpeed, (double)0, "Off");
-            AddToggleValue(ParameterToggle.ToggleSpeed, (double)1, "Low");
-            AddToggleValue(ParameterToggle.ToggleSpeed, (double)2, "High");
-            AddToggleValue(ParameterToggle.ToggleSpeed, (double)3, "Alarm");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)0, "Power loss");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)1, "Unknown");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)2, "Watchdog");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)3, "Software");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)4, "User");
-            AddToggleValue(ParameterToggle.ToggleReset, (double)5, "Brown out");
-            AddToggleValue(ParameterToggle.ToggleTrue, (double)0, "False");
-            AddToggleValue(ParameterToggle.ToggleTrue, (double)1, "True");
-            AddToggleValue(ParameterToggle.ToggleStart, (double)0, "Stop");
-            AddToggleValue(ParameterToggle.ToggleStart, (double)1, "Start");
-            AddToggleValue(ParameterToggle.ToggleYes, (double)0, "No");
-            AddToggleValue(ParameterToggle.ToggleYes, (double)1, "Yes");
-            AddToggleValue(ParameterToggle.ToggleAlarmState, (double)0, "Clear");
-            AddToggleValue(ParameterToggle.ToggleAlarmState, (double)1, "Inactive");
-            AddToggleValue(ParameterToggle.ToggleAlarmState, (double)2, "Active");
-            AddToggleValue(ParameterToggle.ToggleAlarmState, (double)3, "Set");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)0, "None");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)1, "Log");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)2, "Event");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)3, "Info");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)4, "Warning");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)5, "Critical");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, (double)6, "Fault");
+            AddToggleValue(ParameterToggle.ToggleOn, 0, "Off");
+            AddToggleValue(ParameterToggle.ToggleOn, 1, "On");
+            AddToggleValue(ParameterToggle.ToggleRun, 0, "Stop");
+            AddToggleValue(ParameterToggle.ToggleRun, 1, "Start");
+            AddToggleValue(ParameterToggle.ToggleSpeed, 0, "Off");
+            AddToggleValue(ParameterToggle.ToggleSpeed, 1, "Low");
+            AddToggleValue(ParameterToggle.ToggleSpeed, 2, "High");
+            AddToggleValue(ParameterToggle.ToggleSpeed, 3, "Alarm");
+            AddToggleValue(ParameterToggle.ToggleReset, 0, "Power loss");
+            AddToggleValue(ParameterToggle.ToggleReset, 1, "Unknown");
+            AddToggleValue(ParameterToggle.ToggleReset, 2, "Watchdog");
+            AddToggleValue(ParameterToggle.ToggleReset, 3, "Software");
+            AddToggleValue(ParameterToggle.ToggleReset, 4, "User");
+            AddToggleValue(ParameterToggle.ToggleReset, 5, "Brown out");
+            AddToggleValue(ParameterToggle.ToggleTrue, 0, "False");
+            AddToggleValue(ParameterToggle.ToggleTrue, 1, "True");
+            AddToggleValue(ParameterToggle.ToggleStart, 0, "Stop");
+            AddToggleValue(ParameterToggle.ToggleStart, 1, "Start");
+            AddToggleValue(ParameterToggle.ToggleYes, 0, "No");
+            AddToggleValue(ParameterToggle.ToggleYes, 1, "Yes");
+            AddToggleValue(ParameterToggle.ToggleAlarmState, 0, "Clear");
+            AddToggleValue(ParameterToggle.ToggleAlarmState, 1, "Inactive");
+            AddToggleValue(ParameterToggle.ToggleAlarmState, 2, "Active");
+            AddToggleValue(ParameterToggle.ToggleAlarmState, 3, "Set");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 0, "None");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 1, "Log");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 2, "Event");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 3, "Info");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 4, "Warning");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 5, "Critical");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverity, 6, "Fault");
             // Unlike ToggleAlarmSeverity, the values from Warning upward are single bits: 0x08,
             // 0x10, 0x20. Values 0x04 to 0x07 map to empty labels.
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x00, "None");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x01, "Log");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x02, "Event");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x03, "Info");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x04, "");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x05, "");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x06, "");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x07, "");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x08, "Warning");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x10, "Critical");
-            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, (double)0x20, "Fault");
-            AddToggleValue(ParameterToggle.ToggleAlarmReset, (double)0, "NA");
-            AddToggleValue(ParameterToggle.ToggleAlarmReset, (double)1, "Auto");
-            AddToggleValue(ParameterToggle.ToggleAlarmReset, (double)2, "Timer");
-            AddToggleValue(ParameterToggle.ToggleAlarmReset, (double)3, "Extern");
-            AddToggleValue(ParameterToggle.ToggleAlarmReset, (double)4, "Restart");
-            AddToggleValue(ParameterToggle.ToggleMonState, (double)0, "Off");
-            AddToggleValue(ParameterToggle.ToggleMonState, (double)1, "Run");
-            AddToggleValue(ParameterToggle.ToggleMonState, (double)2, "Warning");
-            AddToggleValue(ParameterToggle.ToggleMonState, (double)3, "Alarm");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)0, "Inside");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)1, "SucLowDisLow(1)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)2, "SucLow(2)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)3, "SucLowDisHigh(3)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)4, "DisHigh(4)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)5, "SucHighDisHigh(5)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)6, "SucHigh(6)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)7, "SucHighDisLow(7)");
-            AddToggleValue(ParameterToggle.ToggleEnvZone, (double)8, "DisLow(8)");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x00, "None");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x01, "Log");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x02, "Event");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x03, "Info");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x04, "");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x05, "");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x06, "");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x07, "");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x08, "Warning");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x10, "Critical");
+            AddToggleValue(ParameterToggle.ToggleAlarmSeverityBit, 0x20, "Fault");
+            AddToggleValue(ParameterToggle.ToggleAlarmReset, 0, "NA");
+            AddToggleValue(ParameterToggle.ToggleAlarmReset, 1, "Auto");
+            AddToggleValue(ParameterToggle.ToggleAlarmReset, 2, "Timer");
+            AddToggleValue(ParameterToggle.ToggleAlarmReset, 3, "Extern");
+            AddToggleValue(ParameterToggle.ToggleAlarmReset, 4, "Restart");
+            AddToggleValue(ParameterToggle.ToggleMonState, 0, "Off");
+            AddToggleValue(ParameterToggle.ToggleMonState, 1, "Run");
+            AddToggleValue(ParameterToggle.ToggleMonState, 2, "Warning");
+            AddToggleValue(ParameterToggle.ToggleMonState, 3, "Alarm");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 0, "Inside");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 1, "SucLowDisLow(1)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 2, "SucLow(2)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 3, "SucLowDisHigh(3)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 4, "DisHigh(4)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 5, "SucHighDisHigh(5)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 6, "SucHigh(6)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 7, "SucHighDisLow(7)");
+            AddToggleValue(ParameterToggle.ToggleEnvZone, 8, "DisLow(8)");
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace ObbeNia.LeProt
             // accepted as is.
             int intvalue;
             if (int.TryParse(value, out intvalue))
-                return (int)intvalue;
+                return intvalue;
             throw new FormatException(string.Format("Toggle format {0} does not exist", format.ToString()));
         }
 
