@@ -106,10 +106,10 @@ namespace ObbeNia.LeProt
                 // is not a LeProtBaseCommunicator leaves null.
                 foreach (var item in _communicatorProviders)
                 {
-                    var temp = item.CreateCommunicator(transportConfig);
-                    if (temp != null)
+                    var provided = item.CreateCommunicator(transportConfig);
+                    if (provided != null)
                     {
-                        communicator = temp as LeProtBaseCommunicator;
+                        communicator = provided as LeProtBaseCommunicator;
                     }
                 }
             }
