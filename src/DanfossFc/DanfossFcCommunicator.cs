@@ -51,9 +51,9 @@ namespace ObbeNia.DanfossFc
 
 				// Applies a new timeout at once if a stream is open; otherwise OpenAsync applies
 				// it later.
-				if (_transportStream is SerialStream plotterStream && plotterStream.CanTimeout)
+				if (_transportStream is SerialStream serialStream && serialStream.CanTimeout)
 				{
-					plotterStream.ReadTimeout = value;
+					serialStream.ReadTimeout = value;
 				}
 				_responseTimeout = value;
 			}
@@ -85,9 +85,9 @@ namespace ObbeNia.DanfossFc
 				_transportConfig.Port = port;
 				_transportStream = TransportFactory.CreatePort(_transportConfig);
 
-				if (_transportStream is SerialStream plotterStream && plotterStream.CanTimeout)
+				if (_transportStream is SerialStream stream && stream.CanTimeout)
 				{
-					plotterStream.ReadTimeout = ResponseTimeout;
+					stream.ReadTimeout = ResponseTimeout;
 				}
 
 				if (_transportStream is SerialStream serialStream)
