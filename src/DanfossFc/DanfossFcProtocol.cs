@@ -125,10 +125,10 @@ namespace ObbeNia.DanfossFc
              *
              * Bits 0-10 are the parameter number.
              * */
-            data.AddRange(ToBytesSwapEndianess((ushort) ((command << 12) | (ParameterNumberMask & address))));
+            data.AddRange(ToBytesSwapEndianness((ushort) ((command << 12) | (ParameterNumberMask & address))));
 
             // IND = index (array) is two octets long. For indexed parameters it selects the index in the array.
-            data.AddRange(ToBytesSwapEndianess(index));
+            data.AddRange(ToBytesSwapEndianness(index));
 
             // PWE = parameter value is four octets long.
 
@@ -149,11 +149,11 @@ namespace ObbeNia.DanfossFc
 
             // PCD1 = control word is two octets long and is used to control the converter.
 
-            data.AddRange(ToBytesSwapEndianess(controlWord));
+            data.AddRange(ToBytesSwapEndianness(controlWord));
 
             // PCD2 = reference value is two octets long, a two's complement value.
 
-            data.AddRange(ToBytesSwapEndianess((ushort) referenceValue));
+            data.AddRange(ToBytesSwapEndianness((ushort) referenceValue));
 
             // BCC = block checksum character is one octet long, the XOR of all preceding octets.
 
@@ -198,7 +198,7 @@ namespace ObbeNia.DanfossFc
 
                 if (bccCalculated == bccReceived)
                 {
-                    var pke = ToUshortSwapEndianess(danfossFcResponse, positionStx);
+                    var pke = ToUshortSwapEndianness(danfossFcResponse, positionStx);
                     // Only the top four bits select the reply type, and any command other than the
                     // three handled gives false.
                     var commandByte = (ushort) (pke >> 12);
@@ -226,8 +226,8 @@ namespace ObbeNia.DanfossFc
                             if (numBytes >= PkeLength + IndLength + PweLength + PcdLength)
                             {
                                 statusWord =
-                                    ToUshortSwapEndianess(danfossFcResponse, positionStx + PkeLength + IndLength + PweLength);
-                                outputFrequency = (short) ToUshortSwapEndianess(danfossFcResponse,
+                                    ToUshortSwapEndianness(danfossFcResponse, positionStx + PkeLength + IndLength + PweLength);
+                                outputFrequency = (short) ToUshortSwapEndianness(danfossFcResponse,
                                     positionStx + PkeLength + IndLength + PweLength + 2);
                             }
 
@@ -245,9 +245,9 @@ namespace ObbeNia.DanfossFc
                                 }
 
                                 statusWord =
-                                    ToUshortSwapEndianess(danfossFcResponse,
+                                    ToUshortSwapEndianness(danfossFcResponse,
                                         (HeaderLength + numBytes) - PweLength);
-                                outputFrequency = (short) ToUshortSwapEndianess(danfossFcResponse,
+                                outputFrequency = (short) ToUshortSwapEndianness(danfossFcResponse,
                                     HeaderLength + numBytes - PweLength + 2);
                             }
 
@@ -278,12 +278,12 @@ namespace ObbeNia.DanfossFc
             return bcc;
         }
 
-        private IEnumerable<byte> ToBytesSwapEndianess(ushort value)
+        private IEnumerable<byte> ToBytesSwapEndianness(ushort value)
         {
             return BitConverter.GetBytes(value).Reverse();
         }
 
-        private ushort ToUshortSwapEndianess(byte[] data, int index)
+        private ushort ToUshortSwapEndianness(byte[] data, int index)
         {
             return BitConverter.ToUInt16(new[] {data[index + 1], data[index + 0]}, 0);
         }
