@@ -183,7 +183,7 @@ namespace ObbeNia.DanfossFc
             if (danfossFcResponse.Length >= minLength)
             {
                 // Offset of PKE, right after STX, LGE and ADR.
-                var positionStx = 3;
+                var positionPke = HeaderLength;
                 var positionBcc = HeaderLength + numBytes;
 
                 byte bccCalculated = 0;
@@ -198,7 +198,7 @@ namespace ObbeNia.DanfossFc
 
                 if (bccCalculated == bccReceived)
                 {
-                    var pke = ToUshortSwapEndianness(danfossFcResponse, positionStx);
+                    var pke = ToUshortSwapEndianness(danfossFcResponse, positionPke);
                     // Only the top four bits select the reply type, and any command other than the
                     // three handled gives false.
                     var commandByte = (ushort) (pke >> 12);
@@ -215,10 +215,10 @@ namespace ObbeNia.DanfossFc
                             if (numBytes >= PkeLength + IndLength + PweLength)
                             {
                                 value = new byte[4];
-                                value[0] = danfossFcResponse[positionStx + PkeLength + IndLength + PweLength - 1];
-                                value[1] = danfossFcResponse[positionStx + PkeLength + IndLength + PweLength - 2];
-                                value[2] = danfossFcResponse[positionStx + PkeLength + IndLength + PweLength - 3];
-                                value[3] = danfossFcResponse[positionStx + PkeLength + IndLength + PweLength - 4];
+                                value[0] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 1];
+                                value[1] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 2];
+                                value[2] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 3];
+                                value[3] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 4];
                             }
 
                             // Status and speed follow PWE at offsets 11 and 13; if the reply is
@@ -226,9 +226,9 @@ namespace ObbeNia.DanfossFc
                             if (numBytes >= PkeLength + IndLength + PweLength + PcdLength)
                             {
                                 statusWord =
-                                    ToUshortSwapEndianness(danfossFcResponse, positionStx + PkeLength + IndLength + PweLength);
+                                    ToUshortSwapEndianness(danfossFcResponse, positionPke + PkeLength + IndLength + PweLength);
                                 outputFrequency = (short) ToUshortSwapEndianness(danfossFcResponse,
-                                    positionStx + PkeLength + IndLength + PweLength + 2);
+                                    positionPke + PkeLength + IndLength + PweLength + 2);
                             }
 
                             break;
@@ -241,7 +241,7 @@ namespace ObbeNia.DanfossFc
                                 value = new byte[numBytes - PkeLength - IndLength - PcdLength];
                                 for (var n = 0; n < numBytes - PkeLength - IndLength - PcdLength; n++)
                                 {
-                                    value[n] = danfossFcResponse[positionStx + PkeLength + IndLength + n];
+                                    value[n] = danfossFcResponse[positionPke + PkeLength + IndLength + n];
                                 }
 
                                 statusWord =
