@@ -132,8 +132,8 @@ namespace ObbeNia.DanfossFc
 
             // PWE = parameter value is four octets long.
 
-            var buffer = new byte[4];
-            Array.Clear(buffer, 0, 4);
+            var buffer = new byte[PweLength];
+            Array.Clear(buffer, 0, PweLength);
 
             // value may hold at most 4 bytes, or this throws IndexOutOfRangeException. Shorter
             // values are zero-padded at the high end.
@@ -214,7 +214,7 @@ namespace ObbeNia.DanfossFc
                             // null.
                             if (numBytes >= PkeLength + IndLength + PweLength)
                             {
-                                value = new byte[4];
+                                value = new byte[PweLength];
                                 value[0] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 1];
                                 value[1] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 2];
                                 value[2] = danfossFcResponse[positionPke + PkeLength + IndLength + PweLength - 3];
