@@ -45,9 +45,7 @@ namespace ObbeNia.DanfossFc
             out short outputFrequency)
         {
             // Response has same structure as read response.
-            var success = DecodeResponse(danfossFcResponse, out _, out statusWord, out outputFrequency);
-
-            return success;
+            return DecodeResponse(danfossFcResponse, out _, out statusWord, out outputFrequency);
         }
 
         internal byte[] EncodeReadParameterValue(byte deviceAddress, ushort address, ushort index, ushort controlWord,
