@@ -199,11 +199,11 @@ namespace ObbeNia.DanfossFc
                     var pke = ToUshortSwapEndianness(danfossFcResponse, positionPke);
                     // Only the top four bits select the reply type, and any command other than the
                     // three handled gives false.
-                    var commandByte = (ushort) (pke >> 12);
+                    var command = (ushort) (pke >> 12);
 
                     success = true;
 
-                    switch (commandByte)
+                    switch (command)
                     {
                         case ParameterWordTransferred:
                         case ParameterDoubleWordTransferred:
