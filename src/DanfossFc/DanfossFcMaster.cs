@@ -148,7 +148,7 @@ namespace ObbeNia.DanfossFc
             {
                 // Write errors are logged and swallowed. The missing reply then shows up as an
                 // empty receive and a retry.
-                _transportStream.Write(request.ToArray(), 0, request.Length);
+                _transportStream.Write(request, 0, request.Length);
 
                 if (_log.IsEnabled(LogLevel.Information))
                 {
