@@ -622,17 +622,17 @@ namespace ObbeNia.XYModem
 			{
 				var bytes = new Byte[data.Count() - fileInfo.FileName.Length - 1];
 				Array.Copy(data, fileInfo.FileName.Length + 1, bytes, 0, bytes.Count());
-				var decodedDateString = Encoding.GetEncoding("ISO-8859-1").GetString(bytes).TrimEnd('\0').Trim();
-				index = decodedDateString.IndexOf('\0');
+				var decodedSizeString = Encoding.GetEncoding("ISO-8859-1").GetString(bytes).TrimEnd('\0').Trim();
+				index = decodedSizeString.IndexOf('\0');
 				if (index >= 0)
-					decodedDateString = decodedDateString.Substring(0, index);
+					decodedSizeString = decodedSizeString.Substring(0, index);
 				// Only the first space-separated field after the name is read as the size, so any
 				// further fields are ignored. Non-numeric text makes Convert.ToInt64 throw.
-				index = decodedDateString.IndexOf(' ');
+				index = decodedSizeString.IndexOf(' ');
 				if (index >= 0)
-					decodedDateString = decodedDateString.Substring(0, index).Trim();
-				if (decodedDateString.Length > 0)
-					fileInfo.FileSize = Convert.ToInt64(decodedDateString.Trim());
+					decodedSizeString = decodedSizeString.Substring(0, index).Trim();
+				if (decodedSizeString.Length > 0)
+					fileInfo.FileSize = Convert.ToInt64(decodedSizeString.Trim());
 			}
 			fileInfo.FileName = fileInfo.FileName.Trim();
 
