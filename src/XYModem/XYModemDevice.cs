@@ -283,10 +283,10 @@ namespace ObbeNia.XYModem
         public void UseSlowCommunicationTiming()
         {
             // Set times.
-            this.TransmitTimeoutMsec = 60000;
-            this.ReceiveFileRequestTimeoutMsec = 6000;
-            this.ReceivePacketStartTimeoutMsec = 10000;
-            this.ReceivePacketSuccessiveTimeoutMsec = 1000;
+            this.TransmitTimeoutMsec = SlowTransmitTimeoutMsec;
+            this.ReceiveFileRequestTimeoutMsec = SlowReceiveFileRequestTimeoutMsec;
+            this.ReceivePacketStartTimeoutMsec = SlowReceivePacketStartTimeoutMsec;
+            this.ReceivePacketSuccessiveTimeoutMsec = SlowReceivePacketSuccessiveTimeoutMsec;
         }
 
         /// <summary>
@@ -295,10 +295,10 @@ namespace ObbeNia.XYModem
         public void UseFastCommunicationTiming()
         {
             // Set times.
-            this.TransmitTimeoutMsec = 10000;
-            this.ReceiveFileRequestTimeoutMsec = 1000;
-            this.ReceivePacketStartTimeoutMsec = 2000;
-            this.ReceivePacketSuccessiveTimeoutMsec = 100;
+            this.TransmitTimeoutMsec = FastTransmitTimeoutMsec;
+            this.ReceiveFileRequestTimeoutMsec = FastReceiveFileRequestTimeoutMsec;
+            this.ReceivePacketStartTimeoutMsec = FastReceivePacketStartTimeoutMsec;
+            this.ReceivePacketSuccessiveTimeoutMsec = FastReceivePacketSuccessiveTimeoutMsec;
         }
 
         /// <summary>
