@@ -173,7 +173,7 @@ namespace ObbeNia.XYModem
             this._master = master;
 
             // Set other fields.
-            this.PaddingCharacter = 0x1a;
+            this.PaddingCharacter = XYModemPacket.Eof;
             // Timing is set before use. The receive and transmit handlers read these properties on
             // every call.
             this.UseSlowCommunicationTiming();
