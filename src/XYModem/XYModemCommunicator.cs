@@ -80,7 +80,7 @@ namespace ObbeNia.XYModem
         _transportStream = _transportFactory.CreatePort(_transportConfig);
 
         // Only serial streams are opened here; other stream types are passed on as created.
-        if ((_transportStream as SerialStream) is SerialStream serialStream)
+        if (_transportStream is SerialStream serialStream)
         {
           // RTS is raised before Open so the line is asserted as soon as the port opens.
           serialStream.RtsEnable = true;

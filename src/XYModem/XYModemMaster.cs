@@ -527,7 +527,7 @@ namespace ObbeNia.XYModem
 				// be sent in the other.
 				if (!Crc.HasValue)
 					Crc = CalculateCrc(Data, log);
-				var crcValue = (UInt16) Crc.Value;
+				var crcValue = Crc.Value;
 
 				bytes[bytes.Count() - 2] = (Byte)((crcValue >> 8) & 0xFF);
 				bytes[bytes.Count() - 1] = (Byte)(crcValue & 0xFF);
@@ -593,7 +593,7 @@ namespace ObbeNia.XYModem
 			encodedName.CopyTo(bytes, index);
 			index += encodedName.Count();
 			if (index < bytes.Count())
-				bytes[index++] = (Byte) 0;
+				bytes[index++] = 0;
 			// The size is written only if it fits completely; otherwise the field is left empty
 			// and the receiver sees no size.
 			if (index <= bytes.Count() - encodedSize.Count())
@@ -602,7 +602,7 @@ namespace ObbeNia.XYModem
 				index += encodedSize.Count();
 			}
 			while (index < bytes.Count())
-				bytes[index++] = (Byte) 0;
+				bytes[index++] = 0;
 
 			return bytes;
 		}
