@@ -462,17 +462,15 @@ namespace ObbeNia.XYModem
 				if (features.HasFlag(XYModemFeatures.Crc))
 				{
 					Crc = CalculateCrc(Data, log);
-					Int32? calculatedCrc = Crc;
 					// The CRC travels high byte first, matching GetBytes.
 					var sentCrc = (UInt16) ((bytes[bytes.Count() - 2] << 8) + bytes[bytes.Count() - 1]);
-					Valid = Valid && (calculatedCrc == sentCrc);
+					Valid = Valid && (Crc == sentCrc);
 				}
 				else
 				{
 					Checksum = CalculateChecksum(Data, log);
-					Int32? calculatedChecksum = Checksum;
 					var sentChecksum = bytes[bytes.Count - 1];
-					Valid = Valid && (calculatedChecksum == sentChecksum);
+					Valid = Valid && (Checksum == sentChecksum);
 				}
 
 				// If file size is included, decode the file name and file size
